@@ -1,0 +1,13 @@
+/*
+ * Update states; Failed is zero, so an unset field reads as Failed.
+ */
+namespace zenrelin.SiemensSearcher
+{
+    internal enum UpdateStatus
+    {
+        Failed,
+        NoPackage,
+        UpToDate,
+        Newer
+    }
+}
