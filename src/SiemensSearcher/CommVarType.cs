@@ -15,6 +15,18 @@ namespace zenrelin.SiemensSearcher
         Real,
         LReal,
         Bcd16,
-        Bcd32
+        Bcd32,
+        SByte,
+        Short,
+        UShort,
+        UInt,
+        Float,
+        Long,
+        ULong,
+        Double,
+        String,
+        NumericArray,
+        StringArray,
+        Bcd64
     }
 }

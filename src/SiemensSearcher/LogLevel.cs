@@ -6,8 +6,8 @@ namespace zenrelin.SiemensSearcher
     internal enum LogLevel
     {
         Info,
-        Ok,
-        Warn,
+        Success,
+        Warning,
         Error
     }
 }

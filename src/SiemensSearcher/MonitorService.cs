@@ -268,7 +268,7 @@ namespace zenrelin.SiemensSearcher
 
         private static string ShortMessage(Exception ex)
         {
-            return SearchService.ShortMessage(ex);
+            return SearchEngine.ShortMessage(ex);
         }
     }
 }

@@ -391,9 +391,9 @@ namespace zenrelin.SiemensSearcher
                     // the last known value.
                     buf = (h.Actual != null && h.Actual.Length > 0) ? (byte[])h.Actual.Clone() : new byte[0];
                 }
-                // Snapshot mode only replaces and decodes the bytes; the other mode also counts
-                // changes.
-                if (mode == RefreshMode.Snapshot)
+                // UpdateOnly only replaces and decodes the bytes; the other modes also count
+                // changes and then keep the matching, changed or unchanged hits.
+                if (mode == RefreshMode.UpdateOnly)
                 {
                     h.Actual = buf ?? new byte[0];
                     try
@@ -424,6 +424,9 @@ namespace zenrelin.SiemensSearcher
                     h.MatchesPattern = ValueCodec.Matches(h.Pattern, h.Actual, h.BitNumber);
                 }
                 catch (Exception ex) { h.Display = "解码失败：" + ShortMessage(ex); h.DecodedHex = AddressBook.ToHex(h.Actual); h.MatchesPattern = false; }
+                if (mode == RefreshMode.KeepMatched && !h.MatchesPattern) continue;
+                if (mode == RefreshMode.KeepChanged && !changed) continue;
+                if (mode == RefreshMode.KeepUnchanged && changed) continue;
                 result.Add(h);
             }
             return result;
@@ -474,7 +477,7 @@ namespace zenrelin.SiemensSearcher
             return d;
         }
 
-        private static string ShortMessage(Exception ex)
+        internal static string ShortMessage(Exception ex)
         {
             // Messages longer than 50 characters are cut to 50 plus an ellipsis for log lines.
             string message = ex.Message != null ? ex.Message.Trim() : ex.GetType().Name;
@@ -502,5 +505,16 @@ namespace zenrelin.SiemensSearcher
         public string LastChangeTime;
         public bool ChangedThisRound;
         public string Error;
+
+        public MonitorSnapshot(SearchHit hit, string hex, string currentValue, string asciiText, string lastHex, string lastValue, string lastChangeTime, int changeCount, int byteCount, bool ok, string info)
+        {
+            // A failed read carries its message in info; a good one carries what was read.
+            Hit = hit;
+            Hex = hex;
+            CurrentValue = currentValue;
+            LastChangeTime = lastChangeTime;
+            ChangeCount = changeCount;
+            Error = ok ? null : info;
+        }
     }
 }

@@ -1,0 +1,10 @@
+/*
+ * Kinds of search; DB is zero, so an unset field reads as DB.
+ */
+namespace zenrelin.SiemensSearcher
+{
+    public enum SearchType
+    {
+        DB
+    }
+}
