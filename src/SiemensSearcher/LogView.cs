@@ -595,6 +595,8 @@ namespace zenrelin.SiemensSearcher
         void DrawEntry(Graphics g, Entry en, int index, int top, int contentW)
         {
             const int timeX = 10;
+            // The body column starts after the 140 pixels that ComputeWrapWidth reserves.
+            const int textX = 140;
             const int padderY = 3;
 
             // 时间列（较淡）
@@ -632,7 +634,7 @@ namespace zenrelin.SiemensSearcher
                     }
                     // The body wraps inside the wrap width and the row height minus the top
                     // padding.
-                    RectangleF r = new RectangleF(timeX, top + padderY, w, en.Height - padderY);
+                    RectangleF r = new RectangleF(textX, top + padderY, w, en.Height - padderY);
                     g.DrawString(text, Font, tb, r, sf);
                 }
             }
@@ -644,7 +646,7 @@ namespace zenrelin.SiemensSearcher
                 {
                     sf.Alignment = StringAlignment.Near;
                     sf.Trimming = StringTrimming.None;
-                    RectangleF r = new RectangleF(timeX, top + padderY, w, en.Height - padderY);
+                    RectangleF r = new RectangleF(textX, top + padderY, w, en.Height - padderY);
                     g.DrawString(text, Font, tb, r, sf);
                 }
             }
