@@ -2,10 +2,15 @@
  * The main window. It loads the user's settings into its controls, keeps one Plc built on those
  * settings, and hands every log line of the program to the LogView pane at the bottom. The
  * connection bar at the top holds the CPU type, IP, port, rack, slot and timeout, the connect
- * button and the About button. Closing the window writes the controls back into the settings and
- * saves them. All controls are built in code by InitializeComponent.
+ * button and the About button. The search page probes the chosen areas, searches them for the
+ * value's patterns, refreshes the hits by mode and reads one hit again; its work runs on a pool
+ * thread through SearchEngine, one operation at a time, and can be cancelled. Closing the window
+ * writes the controls back into the settings and saves them. All controls are built in code by
+ * InitializeComponent.
  */
 using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
@@ -33,6 +38,27 @@ namespace zenrelin.SiemensSearcher
         private FlowLayoutPanel _pnlLogBar;
         private Button _btnClearLog;
         private LogView _log;
+        private FlowLayoutPanel _pnlSearchInput;
+        private TextBox _txtValue;
+        private ComboBox _cboEncoding;
+        private CheckBox _chkBigEndian;
+        private NumericUpDown _numTolerance;
+        private NumericUpDown _numCapacity;
+        private NumericUpDown _numMaxResults;
+        private ComboBox _cboRefreshMode;
+        private FlowLayoutPanel _pnlSearchBar;
+        private Button _btnProbe;
+        private Button _btnSearch;
+        private Button _btnCancel;
+        private Button _btnRefresh;
+        private Button _btnReadOne;
+        private ProgressBar _progress;
+        private Label _lblProgress;
+        private DataGridView _gridAreas;
+        private DataGridView _gridHits;
+        private readonly SearchEngine _engine;
+        private readonly List<SearchHit> _hits = new List<SearchHit>();
+        private CancellationTokenSource _cts;
 
         public MainForm()
         {
@@ -40,6 +66,7 @@ namespace zenrelin.SiemensSearcher
             this._settings = SettingsStore.Load();
             // The Plc reads _settings at every connect, so the controls are copied into it first.
             this._plc = new Plc(this._settings);
+            this._engine = new SearchEngine(this._plc);
             this.LoadSettings();
         }
 
@@ -58,6 +85,13 @@ namespace zenrelin.SiemensSearcher
             this._numRack.Value = Clamp(this._numRack, s.Rack);
             this._numSlot.Value = Clamp(this._numSlot, s.Slot);
             this._numTimeout.Value = Clamp(this._numTimeout, s.Timeout);
+            this._txtValue.Text = s.TargetValue;
+            this._cboEncoding.SelectedIndex = 0;
+            foreach (EncodingChoice c in this._cboEncoding.Items) if (c.Code.ToString() == s.Encoding) this._cboEncoding.SelectedItem = c;
+            this._numTolerance.Value = Clamp(this._numTolerance, s.Tolerance);
+            this._cboRefreshMode.SelectedItem = Enum.IsDefined(typeof(RefreshMode), s.RefreshMode ?? "") ? s.RefreshMode : RefreshMode.UpdateOnly.ToString();
+            // The grid edits the settings' own rows, so they are saved with the rest.
+            this._gridAreas.DataSource = new BindingList<AreaRow>(s.Areas);
         }
 
         private void SaveControls()
@@ -69,6 +103,11 @@ namespace zenrelin.SiemensSearcher
             s.Rack = (int)this._numRack.Value;
             s.Slot = (int)this._numSlot.Value;
             s.Timeout = (int)this._numTimeout.Value;
+            s.TargetValue = this._txtValue.Text.Trim();
+            s.Encoding = ((EncodingChoice)this._cboEncoding.SelectedItem).Code.ToString();
+            s.Tolerance = this._numTolerance.Value;
+            s.RefreshMode = (string)this._cboRefreshMode.SelectedItem;
+            this._gridAreas.EndEdit();
         }
 
         private static decimal Clamp(NumericUpDown box, decimal value)
@@ -89,6 +128,186 @@ namespace zenrelin.SiemensSearcher
             });
         }
 
+        /// <summary>
+        /// Turns the area rows into search targets: a DB row gives one target per DB number of its
+        /// list, an I, Q or M row one target; an empty End bounds the area at 65536 bytes. DB rows
+        /// with no numbers are skipped; a bad list or End is logged and yields false.
+        /// </summary>
+        private bool TryBuildTargets(out List<AreaTarget> targets)
+        {
+            targets = new List<AreaTarget>();
+            foreach (AreaRow row in this._settings.Areas)
+            {
+                int size = 65536;
+                if (!string.IsNullOrWhiteSpace(row.End) && !int.TryParse(row.End.Trim(), out size))
+                {
+                    this.Log("区域结束字节无效：" + row.End);
+                    return false;
+                }
+                switch (row.Kind)
+                {
+                    case "I": targets.Add(new AreaTarget { Type = SearchArea.Input, Size = size }); break;
+                    case "Q": targets.Add(new AreaTarget { Type = SearchArea.Output, Size = size }); break;
+                    case "M": targets.Add(new AreaTarget { Type = SearchArea.Merker, Size = size }); break;
+                    default:
+                        if (string.IsNullOrWhiteSpace(row.Db)) break;
+                        List<int> dbs;
+                        string error;
+                        if (!AddressBook.TryParseDbList(row.Db, out dbs, out error))
+                        {
+                            this.Log(error);
+                            return false;
+                        }
+                        foreach (int db in dbs) targets.Add(new AreaTarget { Type = SearchArea.DB, DbNumber = db, Size = size });
+                        break;
+                }
+            }
+            if (targets.Count == 0) this.Log("请在区域表中填写至少一个区域（DB 号，或 I / Q / M）。");
+            return targets.Count > 0;
+        }
+
+        /// <summary>
+        /// Runs work on a pool thread after connecting, one operation at a time; _btnCancel
+        /// cancels its token. Errors end up in the log.
+        /// </summary>
+        private void RunInBackground(Action<CancellationToken> work)
+        {
+            if (this._cts != null)
+            {
+                this.Log("上一个操作尚未结束，请等待或先取消。");
+                return;
+            }
+            CancellationTokenSource cts = this._cts = new CancellationTokenSource();
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                try
+                {
+                    string error;
+                    if (this._plc.TryEnsureConnected(out error)) work(cts.Token);
+                    else this.Log("连接失败：" + error);
+                }
+                catch (Exception ex) { this.Log("操作失败：" + SearchEngine.ShortMessage(ex)); }
+                this._cts = null;
+            });
+        }
+
+        /// <summary>Runs action on the UI thread unless the window is already gone.</summary>
+        private void OnUi(Action action)
+        {
+            try { if (!this.IsDisposed) this.BeginInvoke(action); }
+            catch (InvalidOperationException) { }
+        }
+
+        private void ShowProgress(int percent, string text)
+        {
+            this.OnUi(delegate
+            {
+                this._progress.Value = Math.Max(0, Math.Min(100, percent));
+                this._lblProgress.Text = text;
+            });
+        }
+
+        private void AddHit(SearchHit hit)
+        {
+            this._hits.Add(hit);
+            DataGridViewRow row = this._gridHits.Rows[this._gridHits.Rows.Add()];
+            row.Tag = hit;
+            ShowHit(row);
+        }
+
+        private static void ShowHit(DataGridViewRow row)
+        {
+            SearchHit h = (SearchHit)row.Tag;
+            row.SetValues(h.FullAddress, AddressBook.SuggestedType((DataType)h.ToAreaTarget().Type, h.Pattern), AddressBook.AlignmentText(h.Offset),
+                h.Display, h.DecodedHex, h.Pattern.Name, h.ChangesCount, h.LastChangeTime);
+        }
+
+        private void _btnProbe_Click(object sender, EventArgs e)
+        {
+            this.SaveControls();
+            List<AreaTarget> targets;
+            if (!this.TryBuildTargets(out targets)) return;
+            this.RunInBackground(token => this._engine.Probe(new SearchOptions { Areas = targets }, this.ShowProgress, this.Log, token));
+        }
+
+        private void _btnSearch_Click(object sender, EventArgs e)
+        {
+            this.SaveControls();
+            UserSettings s = this._settings;
+            if (s.TargetValue.Length == 0)
+            {
+                this.Log("请输入要查找的值。");
+                return;
+            }
+            List<ValuePattern> patterns;
+            try
+            {
+                patterns = ValueCodec.Build(s.TargetValue, ((EncodingChoice)this._cboEncoding.SelectedItem).Code, this._chkBigEndian.Checked,
+                    (double)this._numTolerance.Value, (int)this._numCapacity.Value);
+            }
+            catch (Exception ex)
+            {
+                this.Log("无法按所选编码解析「" + s.TargetValue + "」：" + SearchEngine.ShortMessage(ex));
+                return;
+            }
+            List<AreaTarget> targets;
+            if (!this.TryBuildTargets(out targets)) return;
+            this.Log("搜索模式：" + Environment.NewLine + ValueCodec.ToPreview(patterns));
+            this._hits.Clear();
+            this._gridHits.Rows.Clear();
+            int max = (int)this._numMaxResults.Value;
+            this.RunInBackground(delegate (CancellationToken token)
+            {
+                foreach (AreaTarget area in targets)
+                {
+                    if (token.IsCancellationRequested) break;
+                    SearchOptions opt = new SearchOptions { Area = area, Patterns = patterns, MaxResults = max };
+                    this._engine.Run(opt, hit => this.OnUi(() => this.AddHit(hit)), this.ShowProgress, this.Log, token);
+                }
+            });
+        }
+
+        private void _btnCancel_Click(object sender, EventArgs e)
+        {
+            CancellationTokenSource cts = this._cts;
+            if (cts != null) cts.Cancel();
+        }
+
+        private void _btnRefresh_Click(object sender, EventArgs e)
+        {
+            this.SaveControls();
+            RefreshMode mode = (RefreshMode)Enum.Parse(typeof(RefreshMode), this._settings.RefreshMode);
+            List<SearchHit> hits = new List<SearchHit>(this._hits);
+            this.RunInBackground(delegate (CancellationToken token)
+            {
+                List<SearchHit> kept = this._engine.Refresh(hits, mode, this.Log, token);
+                this.OnUi(delegate
+                {
+                    this._hits.Clear();
+                    this._gridHits.Rows.Clear();
+                    foreach (SearchHit h in kept) this.AddHit(h);
+                });
+                this.Log("刷新完成（" + mode + "）：保留 " + kept.Count + " / " + hits.Count + " 条。");
+            });
+        }
+
+        private void _btnReadOne_Click(object sender, EventArgs e)
+        {
+            DataGridViewRow row = this._gridHits.CurrentRow;
+            if (row == null)
+            {
+                this.Log("请先在结果表中选中一行。");
+                return;
+            }
+            SearchHit hit = (SearchHit)row.Tag;
+            this.RunInBackground(delegate
+            {
+                string value = this._engine.ReadSingle(hit);
+                this.Log(hit.FullAddress + " = " + value);
+                this.OnUi(() => ShowHit(row));
+            });
+        }
+
         private void _btnAbout_Click(object sender, EventArgs e)
         {
             using (AboutDialog dialog = new AboutDialog())
@@ -104,6 +323,7 @@ namespace zenrelin.SiemensSearcher
 
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
+            this._btnCancel_Click(this, e);
             this.SaveControls();
             SettingsStore.Save(this._settings);
             base.OnFormClosing(e);
@@ -132,6 +352,26 @@ namespace zenrelin.SiemensSearcher
             b.FlatAppearance.BorderColor = UiStyle.Border;
             b.Click += click;
             return b;
+        }
+
+        private static DataGridView NewGrid(params string[] headers)
+        {
+            DataGridView g = new DataGridView
+            {
+                Dock = DockStyle.Fill,
+                AllowUserToAddRows = false,
+                AllowUserToDeleteRows = false,
+                ReadOnly = true,
+                RowHeadersVisible = false,
+                SelectionMode = DataGridViewSelectionMode.FullRowSelect,
+                AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill,
+                BackgroundColor = UiStyle.Card,
+                GridColor = UiStyle.GridLine,
+                BorderStyle = BorderStyle.None
+            };
+            g.AlternatingRowsDefaultCellStyle.BackColor = UiStyle.GridAlt;
+            foreach (string h in headers) g.Columns.Add(h, h);
+            return g;
         }
 
         private void InitializeComponent()
@@ -169,6 +409,67 @@ namespace zenrelin.SiemensSearcher
             this._tabs.Dock = DockStyle.Fill;
             this._pageSearch = new TabPage("搜索") { BackColor = UiStyle.Card };
             this._pageComm = new TabPage("通讯") { BackColor = UiStyle.Card };
+            // 
+            // _pnlSearchInput — 搜索条件
+            // 
+            this._pnlSearchInput = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 66, BackColor = UiStyle.Toolbar, Padding = new Padding(4) };
+            this._pnlSearchInput.Paint += new PaintEventHandler(UiStyle.DrawBottomBorder);
+            this._txtValue = new TextBox { Width = 160, Margin = new Padding(0, 5, 0, 0) };
+            this._cboEncoding = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 230, Margin = new Padding(0, 5, 0, 0), DisplayMember = "Label" };
+            this._cboEncoding.Items.AddRange(ValueCodec.GetSelectableEncodings().ToArray());
+            this._chkBigEndian = new CheckBox { Text = "大端", Checked = true, AutoSize = true, Margin = new Padding(8, 7, 0, 0) };
+            this._numTolerance = NewNumber(0, 1000, 80);
+            this._numTolerance.DecimalPlaces = 4;
+            this._numTolerance.Increment = 0.001m;
+            this._numCapacity = NewNumber(0, 254, 55);
+            this._numMaxResults = NewNumber(1, 100000, 75);
+            this._numMaxResults.Value = 1000;
+            this._cboRefreshMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 120, Margin = new Padding(0, 5, 0, 0) };
+            this._cboRefreshMode.Items.AddRange(Enum.GetNames(typeof(RefreshMode)));
+            this._pnlSearchInput.Controls.AddRange(new Control[]
+            {
+                NewLabel("查找值"), this._txtValue, NewLabel("编码"), this._cboEncoding, this._chkBigEndian,
+                NewLabel("浮点容差"), this._numTolerance, NewLabel("S7字符串容量(0=自动)"), this._numCapacity,
+                NewLabel("最多结果"), this._numMaxResults, NewLabel("刷新方式"), this._cboRefreshMode
+            });
+            // 
+            // _pnlSearchBar — 搜索操作与进度
+            // 
+            this._pnlSearchBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, BackColor = UiStyle.Card, Padding = new Padding(4, 0, 4, 0) };
+            this._btnProbe = NewButton("探测区域", this._btnProbe_Click);
+            this._btnSearch = NewButton("搜索", this._btnSearch_Click);
+            this._btnCancel = NewButton("取消", this._btnCancel_Click);
+            this._btnRefresh = NewButton("刷新", this._btnRefresh_Click);
+            this._btnReadOne = NewButton("读取选中", this._btnReadOne_Click);
+            this._progress = new ProgressBar { Width = 200, Height = 18, Margin = new Padding(12, 9, 0, 0) };
+            this._lblProgress = NewLabel("");
+            this._pnlSearchBar.Controls.AddRange(new Control[]
+            {
+                this._btnProbe, this._btnSearch, this._btnCancel, this._btnRefresh, this._btnReadOne, this._progress, this._lblProgress
+            });
+            // 
+            // _gridAreas — 搜索区域：类型、DB 号列表、结束字节
+            // 
+            this._gridAreas = NewGrid();
+            this._gridAreas.Dock = DockStyle.Left;
+            this._gridAreas.Width = 300;
+            this._gridAreas.ReadOnly = false;
+            this._gridAreas.AllowUserToAddRows = true;
+            this._gridAreas.AllowUserToDeleteRows = true;
+            this._gridAreas.AutoGenerateColumns = false;
+            DataGridViewComboBoxColumn kind = new DataGridViewComboBoxColumn { HeaderText = "区域", DataPropertyName = "Kind", FlatStyle = FlatStyle.Flat };
+            kind.Items.AddRange("DB", "I", "Q", "M");
+            this._gridAreas.Columns.Add(kind);
+            this._gridAreas.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "DB 号（如 1-3; 7）", DataPropertyName = "Db" });
+            this._gridAreas.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "结束字节", DataPropertyName = "End" });
+            // 
+            // _gridHits — 命中结果
+            // 
+            this._gridHits = NewGrid("地址", "建议类型", "对齐", "当前值", "十六进制", "编码", "变化次数", "变化时间");
+            this._pageSearch.Controls.Add(this._gridHits);
+            this._pageSearch.Controls.Add(this._gridAreas);
+            this._pageSearch.Controls.Add(this._pnlSearchBar);
+            this._pageSearch.Controls.Add(this._pnlSearchInput);
             this._tabs.TabPages.Add(this._pageSearch);
             this._tabs.TabPages.Add(this._pageComm);
             // 

@@ -120,6 +120,9 @@ namespace zenrelin.SiemensSearcher
                 using (var fs = File.OpenRead(file))
                 {
                     var obj = xs.Deserialize(fs) as UserSettings;
+                    // XmlSerializer appends the file's rows to the three default rows, so where the
+                    // file holds rows, they replace the defaults.
+                    if (obj != null && obj.Areas.Count > 3) obj.Areas.RemoveRange(0, 3);
                     return obj ?? new UserSettings();
                 }
             }
