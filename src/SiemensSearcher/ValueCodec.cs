@@ -293,7 +293,6 @@ namespace zenrelin.SiemensSearcher
                         p.SuggestedStringCapacity = capacity;
                         p.IsAmbiguousRecord = true;
                         p.Character = text;
-                        p.RawBytes = raw;
                         p.TargetInt = actual;
                         p.ByteLength = totalDataArea;
                         p.AlignmentRequired = 1;

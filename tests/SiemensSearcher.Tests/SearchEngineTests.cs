@@ -37,7 +37,7 @@ namespace SiemensSearcher.Tests
         }
 
         [Fact]
-        public void SearchFindsEachPlaceOnce()
+        public void SearchFindsEachPlaceOnceAndRealsAndText()
         {
             var standIn = StandIn.Start();
             standIn.Write("DB1", 20, new byte[] { 0x3F, 0xC0, 0x00, 0x00 });
@@ -49,6 +49,8 @@ namespace SiemensSearcher.Tests
             // The DWord at DBD8 (00 00 04 D2) is tried at eight bits but is one hit.
             Assert.Single(hits, h => h.FullAddress == "DB1DBD8" && h.Pattern.Name == "DWord");
             Assert.Equal(hits.Count, hits.Select(h => h.SearchKey).Distinct().Count());
+            Assert.Contains(Search(engine, "1.5", 1), h => h.FullAddress == "DB1DBD20" && h.Pattern.Name == "Real");
+            Assert.Contains(Search(engine, "ABC", 1), h => h.Offset == 40 && h.Pattern.Encoding == ValueEncoding.StringAscii);
             standIn.Stop();
         }
 
