@@ -4,7 +4,9 @@
  * connection bar at the top holds the CPU type, IP, port, rack, slot and timeout, the connect
  * button and the About button. The search page probes the chosen areas, searches them for the
  * value's patterns, refreshes the hits by mode and reads one hit again; its work runs on a pool
- * thread through SearchEngine, one operation at a time, and can be cancelled. Closing the window
+ * thread through SearchEngine, one operation at a time, and can be cancelled. The communication
+ * page reads one address as a type (once or every interval) and writes a value to it through
+ * CommTestService, counting each request in CommStats. Closing the window
  * writes the controls back into the settings and saves them. All controls are built in code by
  * InitializeComponent.
  */
@@ -59,6 +61,31 @@ namespace zenrelin.SiemensSearcher
         private readonly SearchEngine _engine;
         private readonly List<SearchHit> _hits = new List<SearchHit>();
         private CancellationTokenSource _cts;
+        private FlowLayoutPanel _pnlCommInput;
+        private TextBox _txtCommAddress;
+        private ComboBox _cboCommType;
+        private NumericUpDown _numCommCount;
+        private CheckBox _chkCommBigEndian;
+        private TextBox _txtCommValue;
+        private NumericUpDown _numCommInterval;
+        private FlowLayoutPanel _pnlCommBar;
+        private Button _btnCommRead;
+        private Button _btnCommCycle;
+        private Button _btnCommWrite;
+        private Button _btnCommResetStats;
+        private Label _lblCommRange;
+        private Label _lblCommStats;
+        private DataGridView _gridComm;
+        private TextBox _txtCommHex;
+        private System.Windows.Forms.Timer _timerComm;
+        private readonly CommStats _commStats = new CommStats();
+        /// <summary>The CommVarType members that CommTestService reads and writes.</summary>
+        private static readonly CommVarType[] CommTypes =
+        {
+            CommVarType.Bool, CommVarType.Byte, CommVarType.SByte, CommVarType.Short, CommVarType.UShort, CommVarType.Int,
+            CommVarType.UInt, CommVarType.Float, CommVarType.Long, CommVarType.ULong, CommVarType.Double,
+            CommVarType.Bcd16, CommVarType.Bcd32, CommVarType.Bcd64
+        };
 
         public MainForm()
         {
@@ -92,6 +119,13 @@ namespace zenrelin.SiemensSearcher
             this._cboRefreshMode.SelectedItem = Enum.IsDefined(typeof(RefreshMode), s.RefreshMode ?? "") ? s.RefreshMode : RefreshMode.UpdateOnly.ToString();
             // The grid edits the settings' own rows, so they are saved with the rest.
             this._gridAreas.DataSource = new BindingList<AreaRow>(s.Areas);
+            this._txtCommAddress.Text = s.CommAddress;
+            CommVarType type;
+            this._cboCommType.SelectedItem = Enum.TryParse(s.CommType, true, out type) && Array.IndexOf(CommTypes, type) >= 0 ? type : CommVarType.Byte;
+            this._numCommCount.Value = Clamp(this._numCommCount, s.CommCount);
+            this._chkCommBigEndian.Checked = s.CommBigEndian;
+            this._txtCommValue.Text = s.CommValue;
+            this._numCommInterval.Value = Clamp(this._numCommInterval, s.CommInterval);
         }
 
         private void SaveControls()
@@ -108,6 +142,12 @@ namespace zenrelin.SiemensSearcher
             s.Tolerance = this._numTolerance.Value;
             s.RefreshMode = (string)this._cboRefreshMode.SelectedItem;
             this._gridAreas.EndEdit();
+            s.CommAddress = this._txtCommAddress.Text.Trim();
+            s.CommType = this._cboCommType.SelectedItem.ToString();
+            s.CommCount = (int)this._numCommCount.Value;
+            s.CommBigEndian = this._chkCommBigEndian.Checked;
+            s.CommValue = this._txtCommValue.Text;
+            s.CommInterval = (int)this._numCommInterval.Value;
         }
 
         private static decimal Clamp(NumericUpDown box, decimal value)
@@ -308,6 +348,110 @@ namespace zenrelin.SiemensSearcher
             });
         }
 
+        /// <summary>Builds the spec of the communication page's address, type and count; a bad input is logged and gives null.</summary>
+        private CommSpec BuildCommSpec()
+        {
+            this.SaveControls();
+            UserSettings s = this._settings;
+            try
+            {
+                return CommSpec.Build(CommAddress.Parse(s.CommAddress), (CommVarType)this._cboCommType.SelectedItem, s.CommCount, s.CommBigEndian);
+            }
+            catch (Exception ex)
+            {
+                this.Log(CommTestService.DescribeError(ex));
+                return null;
+            }
+        }
+
+        /// <summary>Runs one request of the communication page on a pool thread, timing it into the stats.</summary>
+        private void RunComm(bool write, Action request)
+        {
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+                bool ok = false;
+                try
+                {
+                    request();
+                    ok = true;
+                }
+                catch (Exception ex)
+                {
+                    this.Log(CommTestService.DescribeError(ex));
+                }
+                this.OnUi(delegate
+                {
+                    this._commStats.Add(ok, watch.Elapsed.TotalMilliseconds, write);
+                    this.ShowCommStats();
+                });
+            });
+        }
+
+        private void ShowCommStats()
+        {
+            CommStats st = this._commStats;
+            this._lblCommStats.Text = string.Format("请求 {0}（成功 {1}，失败 {2}；读 {3}，写 {4}）  耗时 上次 {5:0.0} / 最小 {6:0.0} / 最大 {7:0.0} / 平均 {8:0.0} ms",
+                st.Total, st.Ok, st.Fail, st.Reads, st.Writes, st.LastMs, st.MinMs, st.MaxMs, st.AverageMs);
+        }
+
+        private void _btnCommRead_Click(object sender, EventArgs e)
+        {
+            CommSpec spec = this.BuildCommSpec();
+            if (spec == null) return;
+            this._lblCommRange.Text = spec.TypeName + "  " + spec.RangeText;
+            this.RunComm(false, delegate
+            {
+                byte[] bytes = this._plc.ReadBytes((SearchArea)spec.Area, spec.Db, spec.StartByte, spec.ByteLength);
+                List<CommItem> items = CommTestService.ReadItems(spec, bytes);
+                this.OnUi(delegate
+                {
+                    this._gridComm.Rows.Clear();
+                    foreach (CommItem item in items) this._gridComm.Rows.Add(item.Address, item.Type, item.Value, item.Bytes);
+                    this._txtCommHex.Text = CommTestService.HexDump(bytes, spec.StartByte);
+                });
+            });
+        }
+
+        private void _btnCommCycle_Click(object sender, EventArgs e)
+        {
+            this._timerComm.Enabled = !this._timerComm.Enabled;
+            this._timerComm.Interval = (int)this._numCommInterval.Value;
+            this._btnCommCycle.Text = this._timerComm.Enabled ? "停止循环" : "循环读取";
+        }
+
+        private void _btnCommWrite_Click(object sender, EventArgs e)
+        {
+            CommSpec spec = this.BuildCommSpec();
+            if (spec == null) return;
+            CommWritePlan plan;
+            try
+            {
+                plan = CommTestService.BuildWritePlan(spec, this._settings.CommValue);
+            }
+            catch (Exception ex)
+            {
+                this.Log(CommTestService.DescribeError(ex));
+                return;
+            }
+            this.RunComm(true, delegate
+            {
+                SearchArea area = (SearchArea)spec.Area;
+                byte[] bytes = plan.Bytes;
+                // A bit is set inside the byte that holds it, leaving its other bits as they are.
+                if (plan.NeedsReadModifyWrite)
+                    bytes = CommTestService.MergeBits(this._plc.ReadBytes(area, spec.Db, spec.StartByte, 1), plan.Bytes, spec.BitOffset, 1);
+                this._plc.WriteBytes(area, spec.Db, spec.StartByte, bytes);
+                this.Log("写入成功：" + this._settings.CommAddress + " = " + plan.ValueText + "（" + AddressBook.ToHex(bytes) + "）");
+            });
+        }
+
+        private void _btnCommResetStats_Click(object sender, EventArgs e)
+        {
+            this._commStats.Reset();
+            this.ShowCommStats();
+        }
+
         private void _btnAbout_Click(object sender, EventArgs e)
         {
             using (AboutDialog dialog = new AboutDialog())
@@ -324,6 +468,7 @@ namespace zenrelin.SiemensSearcher
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             this._btnCancel_Click(this, e);
+            this._timerComm.Stop();
             this.SaveControls();
             SettingsStore.Save(this._settings);
             base.OnFormClosing(e);
@@ -470,6 +615,45 @@ namespace zenrelin.SiemensSearcher
             this._pageSearch.Controls.Add(this._gridAreas);
             this._pageSearch.Controls.Add(this._pnlSearchBar);
             this._pageSearch.Controls.Add(this._pnlSearchInput);
+            // 
+            // _pnlCommInput — 通讯地址、类型与写入值
+            // 
+            this._pnlCommInput = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 40, BackColor = UiStyle.Toolbar, Padding = new Padding(4) };
+            this._pnlCommInput.Paint += new PaintEventHandler(UiStyle.DrawBottomBorder);
+            this._txtCommAddress = new TextBox { Width = 140, Margin = new Padding(0, 5, 0, 0) };
+            this._cboCommType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 100, Margin = new Padding(0, 5, 0, 0) };
+            foreach (CommVarType t in CommTypes) this._cboCommType.Items.Add(t);
+            this._numCommCount = NewNumber(1, 1000, 60);
+            this._chkCommBigEndian = new CheckBox { Text = "大端", AutoSize = true, Margin = new Padding(8, 7, 0, 0) };
+            this._txtCommValue = new TextBox { Width = 140, Margin = new Padding(0, 5, 0, 0) };
+            this._numCommInterval = NewNumber(50, 60000, 70);
+            this._pnlCommInput.Controls.AddRange(new Control[]
+            {
+                NewLabel("地址"), this._txtCommAddress, NewLabel("类型"), this._cboCommType, NewLabel("数量"), this._numCommCount,
+                this._chkCommBigEndian, NewLabel("写入值"), this._txtCommValue, NewLabel("周期(ms)"), this._numCommInterval
+            });
+            // 
+            // _pnlCommBar — 读写操作与统计
+            // 
+            this._pnlCommBar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 36, BackColor = UiStyle.Card, Padding = new Padding(4, 0, 4, 0) };
+            this._btnCommRead = NewButton("读取", this._btnCommRead_Click);
+            this._btnCommCycle = NewButton("循环读取", this._btnCommCycle_Click);
+            this._btnCommWrite = NewButton("写入", this._btnCommWrite_Click);
+            this._btnCommResetStats = NewButton("清零统计", this._btnCommResetStats_Click);
+            this._lblCommRange = NewLabel("");
+            this._lblCommStats = NewLabel("");
+            this._pnlCommBar.Controls.AddRange(new Control[]
+            {
+                this._btnCommRead, this._btnCommCycle, this._btnCommWrite, this._btnCommResetStats, this._lblCommRange, this._lblCommStats
+            });
+            this._gridComm = NewGrid("地址", "类型", "值", "字节");
+            this._txtCommHex = new TextBox { Dock = DockStyle.Right, Width = 460, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Font = new Font(FontFamily.GenericMonospace, 9f) };
+            this._timerComm = new System.Windows.Forms.Timer();
+            this._timerComm.Tick += new EventHandler(this._btnCommRead_Click);
+            this._pageComm.Controls.Add(this._gridComm);
+            this._pageComm.Controls.Add(this._txtCommHex);
+            this._pageComm.Controls.Add(this._pnlCommBar);
+            this._pageComm.Controls.Add(this._pnlCommInput);
             this._tabs.TabPages.Add(this._pageSearch);
             this._tabs.TabPages.Add(this._pageComm);
             // 

@@ -3,7 +3,7 @@
  * rack, slot and CPU type of the user's settings within their timeout: TPKT framing, a COTP
  * connection request with the TSAPs of the CPU type, then S7 setup communication, which fixes the
  * PDU size. Reads are S7 "read var" requests of one item each, split so that every answer fits the
- * PDU. A return code other than success becomes an exception whose message says what failed; a
+ * PDU; writes are "write var" requests split the same way. A return code other than success becomes an exception whose message says what failed; a
  * read past an area's end or of a missing DB names 地址 / 范围 / 越界 / 不可用, the words the search
  * takes for the end of an area. One lock covers connecting and every request, so the search thread
  * and the monitor thread can share one Plc. A broken connection is closed and opened again by the
@@ -105,6 +105,32 @@ namespace zenrelin.SiemensSearcher
                 }
             }
             return result;
+        }
+
+        /// <summary>Writes the bytes at offset with S7 "write var" requests of one item each, split to fit the PDU.</summary>
+        public void WriteBytes(SearchArea area, int db, int offset, byte[] data)
+        {
+            lock (_sync)
+            {
+                EnsureConnected();
+                // A request carries 28 bytes besides the data: S7 header 10, parameter 14, item header 4.
+                int max = _pdu - 28;
+                for (int done = 0; done < data.Length; done += max)
+                {
+                    int n = Math.Min(max, data.Length - done);
+                    byte[] param = new byte[14];
+                    param[0] = 0x05; // write var
+                    param[1] = 1;
+                    WriteItem(param, 2, area, db, offset + done, n);
+                    byte[] value = new byte[4 + n];
+                    value[1] = 0x04; // transport size BYTE/WORD/DWORD, length in bits
+                    value[2] = (byte)((n * 8) >> 8);
+                    value[3] = (byte)(n * 8);
+                    Array.Copy(data, done, value, 4, n);
+                    byte[] answer = Exchange(param, value);
+                    CheckReturnCode(answer[IsoHeader + 12 + 2], area, db, offset + done, n);
+                }
+            }
         }
 
         /// <summary>Writes one 12-byte S7ANY item addressing count bytes at offset.</summary>
