@@ -54,11 +54,16 @@ namespace zenrelin.SiemensSearcher
         private Button _btnCancel;
         private Button _btnRefresh;
         private Button _btnReadOne;
+        private NumericUpDown _numMonitorInterval;
+        private Button _btnMonitor;
+        private Button _btnMonitorStop;
+        private Button _btnMonitorStopAll;
         private ProgressBar _progress;
         private Label _lblProgress;
         private DataGridView _gridAreas;
         private DataGridView _gridHits;
         private readonly SearchEngine _engine;
+        private readonly MonitorService _monitor;
         private readonly List<SearchHit> _hits = new List<SearchHit>();
         private CancellationTokenSource _cts;
         private FlowLayoutPanel _pnlCommInput;
@@ -94,6 +99,7 @@ namespace zenrelin.SiemensSearcher
             // The Plc reads _settings at every connect, so the controls are copied into it first.
             this._plc = new Plc(this._settings);
             this._engine = new SearchEngine(this._plc);
+            this._monitor = new MonitorService(this._plc);
             this.LoadSettings();
         }
 
@@ -117,6 +123,7 @@ namespace zenrelin.SiemensSearcher
             foreach (EncodingChoice c in this._cboEncoding.Items) if (c.Code.ToString() == s.Encoding) this._cboEncoding.SelectedItem = c;
             this._numTolerance.Value = Clamp(this._numTolerance, s.Tolerance);
             this._cboRefreshMode.SelectedItem = Enum.IsDefined(typeof(RefreshMode), s.RefreshMode ?? "") ? s.RefreshMode : RefreshMode.UpdateOnly.ToString();
+            this._numMonitorInterval.Value = Clamp(this._numMonitorInterval, s.MonitorInterval);
             // The grid edits the settings' own rows, so they are saved with the rest.
             this._gridAreas.DataSource = new BindingList<AreaRow>(s.Areas);
             this._txtCommAddress.Text = s.CommAddress;
@@ -141,6 +148,7 @@ namespace zenrelin.SiemensSearcher
             s.Encoding = ((EncodingChoice)this._cboEncoding.SelectedItem).Code.ToString();
             s.Tolerance = this._numTolerance.Value;
             s.RefreshMode = (string)this._cboRefreshMode.SelectedItem;
+            s.MonitorInterval = (int)this._numMonitorInterval.Value;
             this._gridAreas.EndEdit();
             s.CommAddress = this._txtCommAddress.Text.Trim();
             s.CommType = this._cboCommType.SelectedItem.ToString();
@@ -348,6 +356,47 @@ namespace zenrelin.SiemensSearcher
             });
         }
 
+        private void _btnMonitor_Click(object sender, EventArgs e)
+        {
+            this.SaveControls();
+            if (this._gridHits.SelectedRows.Count == 0)
+            {
+                this.Log("请先在结果表中选中一行。");
+                return;
+            }
+            List<SearchHit> hits = new List<SearchHit>();
+            foreach (DataGridViewRow row in this._gridHits.SelectedRows) hits.Add((SearchHit)row.Tag);
+            int interval = this._settings.MonitorInterval;
+            // Start connects first when no loop runs, so it is called off the UI thread.
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                foreach (SearchHit hit in hits) this._monitor.Start(hit, interval, snap => this.OnUi(() => this.ShowSnapshot(snap)), this.Log, null);
+            });
+        }
+
+        private void _btnMonitorStop_Click(object sender, EventArgs e)
+        {
+            foreach (DataGridViewRow row in this._gridHits.SelectedRows) this._monitor.Stop((SearchHit)row.Tag);
+        }
+
+        private void _btnMonitorStopAll_Click(object sender, EventArgs e)
+        {
+            this._monitor.StopAll();
+        }
+
+        /// <summary>Shows one monitor read in its hit's row; a failed read shows its message as the value.</summary>
+        private void ShowSnapshot(MonitorSnapshot snap)
+        {
+            foreach (DataGridViewRow row in this._gridHits.Rows)
+            {
+                if (row.Tag != snap.Hit) continue;
+                row.Cells[3].Value = snap.Error == null ? snap.CurrentValue : snap.CurrentValue + "：" + snap.Error;
+                row.Cells[4].Value = snap.Hex;
+                row.Cells[6].Value = snap.ChangeCount;
+                row.Cells[7].Value = snap.LastChangeTime;
+            }
+        }
+
         /// <summary>Builds the spec of the communication page's address, type and count; a bad input is logged and gives null.</summary>
         private CommSpec BuildCommSpec()
         {
@@ -469,6 +518,7 @@ namespace zenrelin.SiemensSearcher
         {
             this._btnCancel_Click(this, e);
             this._timerComm.Stop();
+            this._monitor.StopAll();
             this.SaveControls();
             SettingsStore.Save(this._settings);
             base.OnFormClosing(e);
@@ -587,10 +637,15 @@ namespace zenrelin.SiemensSearcher
             this._btnRefresh = NewButton("刷新", this._btnRefresh_Click);
             this._btnReadOne = NewButton("读取选中", this._btnReadOne_Click);
             this._progress = new ProgressBar { Width = 200, Height = 18, Margin = new Padding(12, 9, 0, 0) };
+            this._numMonitorInterval = NewNumber(50, 60000, 70);
+            this._btnMonitor = NewButton("监控选中", this._btnMonitor_Click);
+            this._btnMonitorStop = NewButton("停止选中", this._btnMonitorStop_Click);
+            this._btnMonitorStopAll = NewButton("全部停止", this._btnMonitorStopAll_Click);
             this._lblProgress = NewLabel("");
             this._pnlSearchBar.Controls.AddRange(new Control[]
             {
-                this._btnProbe, this._btnSearch, this._btnCancel, this._btnRefresh, this._btnReadOne, this._progress, this._lblProgress
+                this._btnProbe, this._btnSearch, this._btnCancel, this._btnRefresh, this._btnReadOne, NewLabel("监控间隔(ms)"), this._numMonitorInterval,
+                this._btnMonitor, this._btnMonitorStop, this._btnMonitorStopAll, this._progress, this._lblProgress
             });
             // 
             // _gridAreas — 搜索区域：类型、DB 号列表、结束字节
