@@ -3,7 +3,8 @@
  * the version line, notices and buttons. The constructor builds all controls first, then turns on
  * double buffering for both panels and hooks their Paint events to UiStyle.DrawCardBorder. The
  * close button returns DialogResult.OK and is the accept button, so Enter also closes the dialog.
- * The site button opens a web page, and the change-log button only parses the version text.
+ * The update button runs UpdateService's check and install; the site button opens a web page, and
+ * the change-log button only parses the version text.
  */
 using System;
 using System.ComponentModel;
@@ -87,6 +88,29 @@ namespace zenrelin.SiemensSearcher
       {
         Trace.WriteLine("AboutDialog调用是否自动更新失败:" + oldText + "  " + localVersion + "  " + ex.Message);
       }
+    }
+
+    /// <summary>Checks for an update; on a newer package and the user's yes, installs it and closes with RestartRequested set.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void _btnCheckUpdate_Click(object sender, EventArgs e)
+    {
+      UpdateResult result = UpdateService.Check();
+      if (result.Status == UpdateStatus.Failed) { MessageBox.Show(this, "检查更新失败：" + result.Error, this.Text); return; }
+      if (result.Status == UpdateStatus.NoPackage) { MessageBox.Show(this, "暂无更新包。", this.Text); return; }
+      if (result.Status == UpdateStatus.UpToDate) { MessageBox.Show(this, "已是最新版本 " + AppInfo.VersionText + "。", this.Text); return; }
+      if (!result.HasDownload) { MessageBox.Show(this, "发现新版本 V" + result.OnlineVersion + "，但没有安装包。", this.Text); return; }
+      if (MessageBox.Show(this, "发现新版本 V" + result.OnlineVersion + "，是否下载更新并重启？", this.Text, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+      try
+      {
+        UpdateService.Install(result);
+      }
+      catch (Exception ex)
+      {
+        MessageBox.Show(this, "更新失败：" + SearchEngine.ShortMessage(ex), this.Text);
+        return;
+      }
+      this.RestartRequested = true;
+      this.DialogResult = DialogResult.OK;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -202,7 +226,7 @@ namespace zenrelin.SiemensSearcher
             this._btnSite.BackColor = Color.FromArgb(247, 249, 252);
             this._btnSite.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
             this._btnSite.FlatStyle = FlatStyle.Flat;
-            this._btnSite.Location = new Point(340, 334);
+            this._btnSite.Location = new Point(258, 344);
             this._btnSite.Margin = new Padding(4, 14, 4, 4);
             this._btnSite.Name = "_btnSite";
             this._btnSite.Size = new Size(110, 36);
@@ -218,7 +242,7 @@ namespace zenrelin.SiemensSearcher
             this._btnClose.DialogResult = DialogResult.OK;
             this._btnClose.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
             this._btnClose.FlatStyle = FlatStyle.Flat;
-            this._btnClose.Location = new Point(340, 334);
+            this._btnClose.Location = new Point(376, 344);
             this._btnClose.Margin = new Padding(4, 14, 4, 4);
             this._btnClose.Name = "_btnClose";
             this._btnClose.Size = new Size(110, 36);
@@ -321,13 +345,14 @@ namespace zenrelin.SiemensSearcher
             this._btnCheckUpdate.BackColor = Color.FromArgb(247, 249, 252);
             this._btnCheckUpdate.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
             this._btnCheckUpdate.FlatStyle = FlatStyle.Flat;
-            this._btnCheckUpdate.Location = new Point(340, 334);
+            this._btnCheckUpdate.Location = new Point(22, 344);
             this._btnCheckUpdate.Margin = new Padding(4, 14, 4, 4);
             this._btnCheckUpdate.Name = "_btnCheckUpdate";
             this._btnCheckUpdate.Size = new Size(110, 36);
             this._btnCheckUpdate.TabIndex = 12;
             this._btnCheckUpdate.Text = "更新";
             this._btnCheckUpdate.UseVisualStyleBackColor = false;
+            this._btnCheckUpdate.Click += new EventHandler(this._btnCheckUpdate_Click);
             // 
             // _btnChangeLog
             // 
@@ -335,7 +360,7 @@ namespace zenrelin.SiemensSearcher
             this._btnChangeLog.BackColor = Color.FromArgb(247, 249, 252);
             this._btnChangeLog.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
             this._btnChangeLog.FlatStyle = FlatStyle.Flat;
-            this._btnChangeLog.Location = new Point(340, 334);
+            this._btnChangeLog.Location = new Point(140, 344);
             this._btnChangeLog.Margin = new Padding(4, 14, 4, 4);
             this._btnChangeLog.Name = "_btnChangeLog";
             this._btnChangeLog.Size = new Size(110, 36);

@@ -506,6 +506,7 @@ namespace zenrelin.SiemensSearcher
             using (AboutDialog dialog = new AboutDialog())
             {
                 dialog.ShowDialog(this);
+                if (dialog.RestartRequested) Application.Restart();
             }
         }
 
