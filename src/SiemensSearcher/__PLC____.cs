@@ -653,13 +653,13 @@ namespace zenrelin.SiemensSearcher
                 // Only one Bool is encoded per plan, whatever Count is.
                 if (tokens.Length != 1) throw new ArgumentException("写单个 Bool 需要输入 1 个元素");
                 bool b = ParseBool(tokens[0]);
-                // NeedsReadModifyWrite is true when the bit is not 0 or the suffix is wider than
-                // one byte: M0.3 gives true, DB1.X4.0 gives false.
+                // Every Bool address names one bit, so its byte is always read and the bit merged
+                // in: M0.3 and M0.0 alike.
                 return new CommWritePlan
                 {
                     Items = null,
                     Bytes = new[] { b ? (byte)1 : (byte)0 },
-                    NeedsReadModifyWrite = spec.Address.SuffixWidth > 1 || spec.Address.Bit != 0,
+                    NeedsReadModifyWrite = true,
                     ValueText = b ? "1" : "0"
                 };
             }

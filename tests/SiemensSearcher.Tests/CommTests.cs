@@ -18,7 +18,7 @@ namespace SiemensSearcher.Tests
         {
             var standIn = StandIn.Start();
             standIn.Write("M", 2, new byte[] { 0x00, 0x7B });
-            standIn.Write("M", 0, new byte[] { 0x81 });
+            standIn.Write("M", 0, new byte[] { 0x80 });
             var plc = new Plc(StandIn.Settings(standIn));
             Assert.Equal("123", ReadFirst(plc, "MW2", CommVarType.Short, 1));
 
@@ -26,10 +26,13 @@ namespace SiemensSearcher.Tests
             plc.WriteBytes(SearchArea.DB, 1, spec.StartByte, CommTestService.BuildWritePlan(spec, "4660").Bytes);
             Assert.Equal("4660", ReadFirst(plc, "DB1.DBD4", CommVarType.Int, 1));
 
-            CommSpec bit = CommSpec.Build(CommAddress.Parse("M0.3"), CommVarType.Bool, 1, true);
-            CommWritePlan plan = CommTestService.BuildWritePlan(bit, "1");
-            Assert.True(plan.NeedsReadModifyWrite);
-            plc.WriteBytes(SearchArea.Merker, 0, 0, CommTestService.MergeBits(plc.ReadBytes(SearchArea.Merker, 0, 0, 1), plan.Bytes, bit.BitOffset, 1));
+            foreach (string address in new[] { "M0.3", "M0.0" })
+            {
+                CommSpec bit = CommSpec.Build(CommAddress.Parse(address), CommVarType.Bool, 1, true);
+                CommWritePlan plan = CommTestService.BuildWritePlan(bit, "1");
+                byte[] bytes = plan.NeedsReadModifyWrite ? CommTestService.MergeBits(plc.ReadBytes(SearchArea.Merker, 0, 0, 1), plan.Bytes, bit.BitOffset, 1) : plan.Bytes;
+                plc.WriteBytes(SearchArea.Merker, 0, 0, bytes);
+            }
             Assert.Equal(new byte[] { 0x89 }, plc.ReadBytes(SearchArea.Merker, 0, 0, 1));
             standIn.Stop();
         }
