@@ -79,9 +79,8 @@ namespace zenrelin.SiemensSearcher
             if (db < 0 || db > 65535) throw new ArgumentException("DB 编号范围 0~65535");
 
             string rest = s.Substring(startDot + 1).ToUpperInvariant();
-            // A repeated DB after the dot (the DB1.DBW0 form) is stripped, and the flag it sets
-            // makes the offset digits below parse as hexadecimal: DB1.DBW10 gives byte 16, while
-            // DB1.W10 gives byte 10.
+            // A repeated DB after the dot (the DB1.DBW0 form) is stripped; the offset digits below
+            // are decimal either way, so DB1.DBW10 and DB1.W10 both give byte 10.
             bool hexAdded = rest.StartsWith("DB", StringComparison.Ordinal);
             if (hexAdded) rest = rest.Substring(2);
             char kind = 'X';
@@ -106,24 +105,22 @@ namespace zenrelin.SiemensSearcher
                 int dot = offsetText.IndexOf('.');
                 if (dot >= 0)
                 {
-                    offset = hexAdded
-                        ? Convert.ToInt32(offsetText.Substring(0, dot), 16)
-                        : ParseIndex(offsetText.Substring(0, dot), "起始偏移", s);
+                    offset = ParseIndex(offsetText.Substring(0, dot), "起始偏移", s);
                     if (!int.TryParse(offsetText.Substring(dot + 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out bit))
                         throw new ArgumentException("X 地址位号必须是 0~7");
                 }
                 else
                 {
-                    // Without a dot an X offset counts bits: DB1.X13 is bit 13, i.e. byte 1 bit 5,
-                    // while DB1.DBX13 reads 13 as hex 0x13 = 19, giving byte 2 bit 3.
-                    offset = hexAdded ? Convert.ToInt32(offsetText, 16) : ParseIndex(offsetText, "起始偏移", s);
+                    // Without a dot an X offset counts bits: DB1.X13 and DB1.DBX13 are bit 13,
+                    // i.e. byte 1 bit 5.
+                    offset = ParseIndex(offsetText, "起始偏移", s);
                     bit = offset % 8;
                     offset /= 8;
                 }
             }
             else
             {
-                offset = hexAdded ? Convert.ToInt32(offsetText, 16) : ParseIndex(offsetText, "起始偏移", s);
+                offset = ParseIndex(offsetText, "起始偏移", s);
             }
             if (offset < 0 || offset > 65534) throw new ArgumentException("起始偏移超出范围");
             // The bit number after a dot is parsed without limits, so values such as 9 are
@@ -192,21 +189,19 @@ namespace zenrelin.SiemensSearcher
                 }
                 else
                 {
-                    // In byte.bit form the byte part is hexadecimal unless the body began with #,
-                    // so M10.3 is byte 16 bit 3, M#10.3 byte 10 bit 3 and I0.0 byte 0 bit 0; the
-                    // bit after the dot is decimal.
+                    // In byte.bit form both parts are decimal, so M10.3 and M#10.3 are byte 10
+                    // bit 3 and I0.0 is byte 0 bit 0.
                     string left = offsetText.Substring(0, dot), right = offsetText.Substring(dot + 1);
                     if (left.StartsWith(".", StringComparison.Ordinal)) { left = offsetText.Substring(1, dot); right = offsetText.Substring(dot + 2); }
-                    offset = body.StartsWith("#", StringComparison.Ordinal) ? ParseIndex(left, "字节偏移", s) : Convert.ToInt32(left, 16);
+                    offset = ParseIndex(left, "字节偏移", s);
                     if (!int.TryParse(right, NumberStyles.Integer, CultureInfo.InvariantCulture, out bit))
                         throw new ArgumentException("位偏移必须是 0~7 的十进制数");
                 }
             }
             else
             {
-                // B, W and D offsets are likewise read as hexadecimal here, so MB10 is byte 16;
-                // Convert.ToInt32 throws FormatException on non-hex text.
-                offset = body.StartsWith("#", StringComparison.Ordinal) ? ParseIndex(offsetText, "字节偏移", s) : Convert.ToInt32(offsetText, 16);
+                // B, W and D offsets are likewise decimal, so MB10 is byte 10.
+                offset = ParseIndex(offsetText, "字节偏移", s);
             }
             if (offset < 0 || offset > 65534) throw new ArgumentException("地址偏移超出范围");
             if (bit < 0 || bit > 7) throw new ArgumentException("位偏移范围 0~7");

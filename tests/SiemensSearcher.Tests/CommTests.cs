@@ -21,6 +21,11 @@ namespace SiemensSearcher.Tests
             standIn.Write("M", 0, new byte[] { 0x80 });
             var plc = new Plc(StandIn.Settings(standIn));
             Assert.Equal("123", ReadFirst(plc, "MW2", CommVarType.Short, 1));
+            // Offsets of 10 and more are decimal in every form.
+            standIn.Write("M", 10, new byte[] { 0x00, 0x2A });
+            Assert.Equal("1234", ReadFirst(plc, "DB1.DBW10", CommVarType.Short, 1));
+            Assert.Equal("42", ReadFirst(plc, "MW10", CommVarType.Short, 1));
+            Assert.Equal("1", ReadFirst(plc, "M11.1", CommVarType.Bool, 1));
 
             CommSpec spec = CommSpec.Build(CommAddress.Parse("DB1.DBD4"), CommVarType.Int, 1, true);
             plc.WriteBytes(SearchArea.DB, 1, spec.StartByte, CommTestService.BuildWritePlan(spec, "4660").Bytes);
