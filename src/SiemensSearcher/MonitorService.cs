@@ -89,9 +89,9 @@ namespace zenrelin.SiemensSearcher
             // while it waits.
             if (!_plc.TryEnsureConnected(out err))
             {
-                // Only this hit is removed; the running flag is cleared only when no other member
-                // remains, and no thread is started for this call.
-                lock (_gate) { _members.Remove(hit); if (_members.Count == 0) _running = false; }
+                // Only this hit is removed. No loop was started, so the running flag is cleared
+                // even when others joined meanwhile; the next Start connects and polls them too.
+                lock (_gate) { _members.Remove(hit); _running = false; }
                 Log(onLog, "启动监控失败：" + (err ?? "无法连接到 PLC"));
                 if (onStopped != null) onStopped();
                 return;
@@ -113,8 +113,9 @@ namespace zenrelin.SiemensSearcher
             lock (_gate)
             {
                 if (hit != null) _members.Remove(hit);
-                // Removing one of several members returns here without cancelling or logging.
-                if (_members.Count > 0)
+                // Removing one of several members, or any Stop while no loop runs, returns here
+                // without cancelling or logging.
+                if (_members.Count > 0 || !_running)
                 {
                     // 仍有其它监控项在运行
                     return;

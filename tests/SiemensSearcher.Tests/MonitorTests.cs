@@ -1,6 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using zenrelin.SiemensSearcher;
 using Xunit;
@@ -47,6 +49,36 @@ namespace SiemensSearcher.Tests
             monitor.StopAll();
             Assert.False(monitor.IsRunning);
             Assert.Contains("监控结束", logs);
+        }
+
+        [Fact]
+        public void HitAddedWhileTheFirstConnectFailsIsWatchedByTheNextStart()
+        {
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var standIn = StandIn.Start();
+            var settings = new UserSettings { Ip = "127.0.0.1", Port = ((IPEndPoint)silent.LocalEndpoint).Port, Timeout = 500 };
+            var area = new AreaTarget { Type = SearchArea.DB, DbNumber = 1 };
+            ValuePattern word = ValueCodec.Build("1234", ValueEncoding.Word, true, 0, 0)[0];
+            SearchHit first = SearchHit.Create(area, 10, -1, word, new byte[] { 0x04, 0xD2 }, false);
+            SearchHit second = SearchHit.Create(area, 30, -1, word, new byte[] { 0x04, 0xD2 }, false);
+            var last = new ConcurrentDictionary<SearchHit, MonitorSnapshot>();
+            var logs = new ConcurrentQueue<string>();
+            var monitor = new MonitorService(new Plc(settings));
+
+            var starting = new Thread(() => monitor.Start(first, 50, s => last[s.Hit] = s, logs.Enqueue, null));
+            starting.Start();
+            Assert.True(SpinWait.SpinUntil(() => silent.Pending(), 3000));
+            monitor.Start(second, 50, s => last[s.Hit] = s, logs.Enqueue, null);
+            starting.Join();
+            Assert.Contains(logs, l => l.StartsWith("启动监控失败"));
+
+            settings.Port = standIn.Port;
+            monitor.Start(first, 50, s => last[s.Hit] = s, logs.Enqueue, null);
+            Assert.True(SpinWait.SpinUntil(() => last.ContainsKey(second), 3000));
+            monitor.StopAll();
+            standIn.Stop();
+            silent.Stop();
         }
     }
 }
