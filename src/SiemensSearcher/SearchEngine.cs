@@ -215,9 +215,11 @@ namespace zenrelin.SiemensSearcher
 
         private bool TryReadByte(AreaTarget area, int offset, CancellationToken token)
         {
-            // Every exception counts as an unreadable byte, whether IsBoundaryError recognises it
-            // or not.
+            // A dropped connection or a timeout (Plc's IOException) is passed on to the caller;
+            // every other exception counts as an unreadable byte, whether IsBoundaryError
+            // recognises it or not.
             try { _plc.ReadBytes(area.Type, area.DbNumber, offset, 1); return true; }
+            catch (System.IO.IOException) { throw; }
             catch (Exception ex) { if (IsBoundaryError(ex)) return false; }
             return false;
         }
@@ -239,17 +241,17 @@ namespace zenrelin.SiemensSearcher
             {
                 if (p.AlignmentRequired > 1)
                 {
-                    // --- 对齐模式：非重叠窗口切片 ---
+                    // --- 对齐模式：只在对齐偏移上取窗口 ---
                     int alignment = p.AlignmentRequired;
                     // The window is the alignment or the S7 string size plus 2, whichever is
                     // larger, so a Real pattern with capacity 0 uses 4 bytes.
                     int keepSize = Math.Max(p.AlignmentRequired, p.SuggestedStringCapacity + 2);
                     // 只让主请求想要的字节（responsible）产生命中字节
-                    for (int index = 0; index + keepSize <= responsible; index += keepSize)
+                    for (int index = 0; index + keepSize <= responsible; index++)
                     {
-                        // Windows step by keepSize from the buffer start and are kept only where
-                        // the absolute offset is a multiple of the alignment. Blocks start at
-                        // multiples of 10240, so with alignment 4 this means 0, 4, 8 and so on.
+                        // Windows start at every byte and are kept only where the absolute offset
+                        // is a multiple of the alignment, so windows wider than the alignment may
+                        // overlap. With alignment 4 this means 0, 4, 8 and so on.
                         if ((baseOffset + index) % alignment != 0) continue;
                         if (p.SuggestedS7Type == "X")
                         {
@@ -315,7 +317,7 @@ namespace zenrelin.SiemensSearcher
             onHit?.Invoke(hit);
         }
 
-        // 读 N 字节；如果读到了 < N 字节，就用 0 补齐到请求长度。
+        // 读 N 字节；读到的少于 N 字节时原样返回，多于 N 字节时截到请求长度。
         private byte[] SafeRead(AreaTarget area, int pos, int want, Action<string> onLog, CancellationToken token)
         {
             // Returns null on cancellation or on any read error, which Run treats as the end of
@@ -345,10 +347,10 @@ namespace zenrelin.SiemensSearcher
                 Log(onLog, "读取错误（" + (area.Type == SearchArea.DB ? "DB" + area.DbNumber : area.Type.ToString()) + " 偏移 " + pos + "）：" + ShortMessage(ex));
                 return null;
             }
-            // padding 到请求长度
-            if (raw.Length == want) return raw;
-            // A short reply is padded with zeros: 60 bytes for a 100-byte request gain 40 trailing
-            // 0x00, which are then scanned as data.
+            // 截到请求长度
+            if (raw.Length <= want) return raw;
+            // A short reply is returned as it is, so Run scans only the bytes read and then stops;
+            // a longer one is cut to the requested length.
             byte[] padded = new byte[want];
             Array.Copy(raw, 0, padded, 0, Math.Min(raw.Length, want));
             return padded;

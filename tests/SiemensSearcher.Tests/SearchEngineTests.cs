@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using zenrelin.SiemensSearcher;
@@ -34,6 +35,8 @@ namespace SiemensSearcher.Tests
             Assert.Equal(new[] { 100, 32 }, found.Select(a => a.MaxReadLength));
             Assert.Contains(logs, l => l.Contains("DB1 实际可读长度：100 字节"));
             standIn.Stop();
+            // A controller that can't be reached is an error, not an empty area.
+            Assert.Throws<IOException>(() => new SearchEngine(new Plc(StandIn.Settings(standIn))).Probe(opt, null, logs.Add, CancellationToken.None));
         }
 
         [Fact]
