@@ -203,6 +203,7 @@ namespace zenrelin.SiemensSearcher
                 case ValueEncoding.Bcd32:
                     {
                         uint v = uint.Parse(text);
+                        if (v > 99999999) throw new ArgumentException("BCD32 范围 0~99999999");
                         // D8 left-pads with zeros to eight digits, so 123456 becomes "00123456".
                         // Each pair of characters forms one byte, giving 00 12 34 56.
                         string d8 = v.ToString("D8", CultureInfo.InvariantCulture);
@@ -318,6 +319,7 @@ namespace zenrelin.SiemensSearcher
                 Character = "[" + name + (bigEndian ? " 大端" : " 小端") + "] " + AddressBook.ToHex(bytes),
                 RawBytes = bytes,
                 TargetInt = (long)UIntFrom(bytes, 1, bigEndian),
+                BigEndian = bigEndian,
                 ByteLength = bytes.Length,
                 AlignmentRequired = align,
                 SuggestedS7Type = s7Type
@@ -412,27 +414,27 @@ namespace zenrelin.SiemensSearcher
         // 把命中数据解码成人类可读字符
         public static string Decode(ValuePattern p, byte[] bytes, int bitNumber)
         {
-            // Every numeric case reads the bytes as big-endian, whatever order the pattern was
-            // built in; bitNumber is not used.
+            // Word, Int, DWord and DInt read the bytes in the order the pattern was built in; the
+            // other numeric cases read them as big-endian. bitNumber is not used.
             switch (p.Encoding)
             {
                 case ValueEncoding.Byte:
                     if (bytes.Length < 1) return "";
                     return bytes[0].ToString();
                 case ValueEncoding.Word:
-                    return UIntFrom(bytes, 2, true).ToString();
+                    return UIntFrom(bytes, 2, p.BigEndian).ToString();
                 case ValueEncoding.Int:
                     {
-                        ulong u = UIntFrom(bytes, 2, true);
+                        ulong u = UIntFrom(bytes, 2, p.BigEndian);
                         // Two's complement by hand: FF FE reads as 65534, which is above 32767, so
                         // 65534 - 65536 = -2.
                         return (u > 32767 ? (double)((int)u - 65536) : u).ToString();
                     }
                 case ValueEncoding.DWord:
-                    return UIntFrom(bytes, 4, true).ToString();
+                    return UIntFrom(bytes, 4, p.BigEndian).ToString();
                 case ValueEncoding.DInt:
                     // The cast to int reinterprets the 32 bits, so FF FF FF FF prints -1.
-                    return ((int)UIntFrom(bytes, 4, true)).ToString();
+                    return ((int)UIntFrom(bytes, 4, p.BigEndian)).ToString();
                 case ValueEncoding.Real:
                     return SingleFrom(bytes, true).ToString(CultureInfo.InvariantCulture);
                 case ValueEncoding.LReal:

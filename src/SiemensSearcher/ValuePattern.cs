@@ -21,6 +21,8 @@ namespace zenrelin.SiemensSearcher
         public bool IsAmbiguousRecord { get; set; }
         public bool CapacityIsExplicit { get; set; }
         public long TargetInt { get; set; }
+        /// <summary>The byte order a numeric pattern was built in; Decode reads its bytes the same way.</summary>
+        public bool BigEndian { get; set; }
         public float TargetFloat { get; set; }
         public double TargetDouble { get; set; }
         public bool Approximation { get; set; }

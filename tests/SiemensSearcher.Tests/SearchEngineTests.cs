@@ -45,6 +45,7 @@ namespace SiemensSearcher.Tests
             var standIn = StandIn.Start();
             standIn.Write("DB1", 20, new byte[] { 0x3F, 0xC0, 0x00, 0x00 });
             standIn.Write("DB1", 40, new byte[] { 0x41, 0x42, 0x43 });
+            standIn.Write("DB1", 50, new byte[] { 0x2C, 0x01 });
             var engine = new SearchEngine(new Plc(StandIn.Settings(standIn)));
 
             List<SearchHit> hits = Search(engine, "1234", 1);
@@ -54,6 +55,8 @@ namespace SiemensSearcher.Tests
             Assert.Equal(hits.Count, hits.Select(h => h.SearchKey).Distinct().Count());
             Assert.Contains(Search(engine, "1.5", 1), h => h.FullAddress == "DB1DBD20" && h.Pattern.Name == "Real");
             Assert.Contains(Search(engine, "ABC", 1), h => h.Offset == 40 && h.Pattern.Encoding == ValueEncoding.StringAscii);
+            // A little-endian hit shows the value that was searched for.
+            Assert.Contains(Search(engine, "300", 1), h => h.FullAddress == "DB1DBW50" && h.Pattern.Name == "Int" && h.Display == "300");
             standIn.Stop();
         }
 
