@@ -61,7 +61,7 @@ namespace zenrelin.SiemensSearcher
         /// </summary>
         int _wrapWidth = 300;
         /// <summary>
-        /// Sum of entry heights from the last RelayoutAll, without the 3-pixel gaps; OnPaint uses
+        /// Sum of entry heights from the last RelayoutAll, each with its 3-pixel gap; OnPaint uses
         /// it as the bottom anchor.
         /// </summary>
         int _contentHeight;
@@ -100,7 +100,7 @@ namespace zenrelin.SiemensSearcher
                    | ControlStyles.UserPaint
                    | ControlStyles.ResizeRedraw
                    | ControlStyles.Selectable, true);
-            DoubleBuffered = false;
+            DoubleBuffered = true;
             BackColor = Color.FromArgb(32, 32, 32);
 
             _vbar = new VScrollBar();
@@ -232,10 +232,11 @@ namespace zenrelin.SiemensSearcher
                     int barMax = Math.Max(0, total - Height);
                     _vbar.Minimum = 0;
                     // A page click on the bar moves by the view height minus 80 pixels, and never
-                    // less than 1.
+                    // less than 1. The bar's highest value is Maximum - LargeChange + 1, so the
+                    // range is widened until that is barMax.
                     int large = Math.Max(1, Height - 80);
                     _vbar.LargeChange = large;
-                    _vbar.Maximum = barMax;
+                    _vbar.Maximum = barMax + large - 1;
                     _vbar.Value = Math.Min(_scrollY, barMax);
                     if (!_barShown)
                     {
@@ -392,7 +393,8 @@ namespace zenrelin.SiemensSearcher
 
         /// <summary>
         /// Re-measures every entry at the given wrap width, rewriting their heights as a side
-        /// effect, and returns the sum without the inter-row gaps; it creates one Graphics per
+        /// effect, and returns the sum with the 3-pixel gap after each row, as OnPaint and HitTest
+        /// lay them out; it creates one Graphics per
         /// entry, so each call costs time in proportion to the log length.
         /// </summary>
         int MeasureAll(int wrapWidth)
@@ -412,7 +414,7 @@ namespace zenrelin.SiemensSearcher
                     e.TextHeight = (int)Math.Ceiling(g.MeasureString(text, Font, w, sf).Height);
                     e.Height = Math.Max((int)Math.Ceiling(szT.Height), e.TextHeight) + _lineHeight;
                 }
-                total += e.Height;
+                total += e.Height + 3;
             }
             return total;
         }
@@ -440,13 +442,13 @@ namespace zenrelin.SiemensSearcher
 
         void ApplyBar(bool need, int total)
         {
-            // Bar range runs from 0 to the total height, and its value is the offset capped at
-            // total minus Height.
+            // The bar's values run from 0 to total minus Height (its Maximum less LargeChange plus
+            // 1), and its value is the offset capped there.
             if (need)
             {
                 int denom = Math.Max(1, total - Height);
                 _vbar.Minimum = 0;
-                _vbar.Maximum = total;
+                _vbar.Maximum = Math.Max(0, total - Height) + Math.Max(1, Height - 80) - 1;
                 _vbar.Value = Math.Min(_scrollY, total - Height);
                 _vbar.LargeChange = Math.Max(1, Height - 80);
                 _vbar.SmallChange = 1;
@@ -599,6 +601,13 @@ namespace zenrelin.SiemensSearcher
             const int textX = 140;
             const int padderY = 3;
 
+            // The selected row gets a lighter background across the content width.
+            if (index == _selected)
+            {
+                using (SolidBrush sel = new SolidBrush(Color.FromArgb(60, 70, 90)))
+                    g.FillRectangle(sel, 0, top, contentW, en.Height);
+            }
+
             // 时间列（较淡）
             using (SolidBrush tb = new SolidBrush(Color.FromArgb(150, 170, 170)))
             using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic))
@@ -687,16 +696,17 @@ namespace zenrelin.SiemensSearcher
 
         static LogLevel DetectLevel(string text)
         {
-            // Order decides overlaps: success keywords are checked first, then error, then
-            // warning, so a line containing both 成功 and 失败 counts as success, and any text
-            // containing 失败, including IGMP失败, is classed as error before the warning list is
-            // reached.
+            // Order decides overlaps: success keywords are checked first, then the two failures
+            // that are only warnings (IGMP失败, listen失败), then error, then warning, so a line
+            // containing both 成功 and 失败 counts as success and any other 失败 as error.
             if (HasAny(text, "已注册", "成功", "完成状态已就绪", "收到服务端 TCP 注册",
                     "收到客户端 TCP FIN", "IGMP成功", "开始监听"))
                 return LogLevel.Success;
+            if (HasAny(text, "IGMP失败", "listen失败"))
+                return LogLevel.Warning;
             if (HasAny(text, "失败", "错误", "异常", "SQL 错误", "SQL_ERROR"))
                 return LogLevel.Error;
-            if (HasAny(text, "超时", "重连", "断开", "警告", "IGMP失败", "listen失败"))
+            if (HasAny(text, "超时", "重连", "断开", "警告"))
                 return LogLevel.Warning;
             return LogLevel.Info;
         }
@@ -796,8 +806,10 @@ namespace zenrelin.SiemensSearcher
         {
             if (disposing)
             {
-                // _timeFont was created by this control and is released with it.
+                // _timeFont and the context menu were created by this control and are released
+                // with it.
                 _timeFont.Dispose();
+                _menu.Dispose();
             }
             base.Dispose(disposing);
         }
