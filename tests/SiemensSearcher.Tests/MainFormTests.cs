@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Reflection;
 using System.Windows.Forms;
 using zenrelin.SiemensSearcher;
@@ -26,7 +27,7 @@ namespace SiemensSearcher.Tests
         public void ConnectButtonLogsSuccessAndTypedSettingsComeBackAfterRestart()
         {
             var standIn = StandIn.Start();
-            int port = standIn.Port;
+            int port = standIn.Port, rows;
             using (var form = new MainForm())
             {
                 form.Show();
@@ -34,6 +35,7 @@ namespace SiemensSearcher.Tests
                 Field<NumericUpDown>(form, "_numPort").Value = port;
                 Field<Button>(form, "_btnConnect").PerformClick();
                 Assert.Contains("连接成功", WaitForLog(form, "连接成功"));
+                rows = ((IList)Field<DataGridView>(form, "_gridAreas").DataSource).Count;
                 form.Close();
             }
             standIn.Stop();
@@ -41,6 +43,8 @@ namespace SiemensSearcher.Tests
             {
                 Assert.Equal("127.0.0.1", Field<TextBox>(again, "_txtIp").Text);
                 Assert.Equal(port, (int)Field<NumericUpDown>(again, "_numPort").Value);
+                // The saved area rows come back instead of being added to the three defaults.
+                Assert.Equal(rows, ((IList)Field<DataGridView>(again, "_gridAreas").DataSource).Count);
             }
         }
     }
