@@ -57,7 +57,8 @@ namespace SiemensSearcher.Tests
             var silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
             var standIn = StandIn.Start();
-            var settings = new UserSettings { Ip = "127.0.0.1", Port = ((IPEndPoint)silent.LocalEndpoint).Port, Timeout = 500 };
+            var settings = StandIn.Settings(standIn);
+            settings.Port = ((IPEndPoint)silent.LocalEndpoint).Port;
             var area = new AreaTarget { Type = SearchArea.DB, DbNumber = 1 };
             ValuePattern word = ValueCodec.Build("1234", ValueEncoding.Word, true, 0, 0)[0];
             SearchHit first = SearchHit.Create(area, 10, -1, word, new byte[] { 0x04, 0xD2 }, false);
