@@ -447,10 +447,11 @@ namespace zenrelin.SiemensSearcher
             if (need)
             {
                 int denom = Math.Max(1, total - Height);
+                int large = Math.Max(1, Height - 80);
                 _vbar.Minimum = 0;
-                _vbar.Maximum = Math.Max(0, total - Height) + Math.Max(1, Height - 80) - 1;
+                _vbar.Maximum = total - Height + large - 1;
                 _vbar.Value = Math.Min(_scrollY, total - Height);
-                _vbar.LargeChange = Math.Max(1, Height - 80);
+                _vbar.LargeChange = large;
                 _vbar.SmallChange = 1;
                 if (!_barShown)
                 {
