@@ -10,7 +10,6 @@ using System;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using zenrelin.SiemensSearcher;
 
@@ -41,7 +40,6 @@ namespace zenrelin.SiemensSearcher
     private Button _btnCheckUpdate;
         private Button _btnChangeLog;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
     public AboutDialog()
     {
         // Must run first, because the panel fields stay null until it creates them.
@@ -52,19 +50,16 @@ namespace zenrelin.SiemensSearcher
       this._pnlBody.Paint += new PaintEventHandler(this._pnlBody_Paint);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void _pnlTop_Paint(object sender, PaintEventArgs e)
     {
       UiStyle.DrawCardBorder(sender, e);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void _pnlBody_Paint(object sender, PaintEventArgs e)
     {
       UiStyle.DrawCardBorder(sender, e);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void _btnChangeLog_Click(object sender, EventArgs e)
     {
       string oldText = null;
@@ -91,7 +86,6 @@ namespace zenrelin.SiemensSearcher
     }
 
     /// <summary>Checks for an update; on a newer package and the user's yes, installs it and closes with RestartRequested set.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void _btnCheckUpdate_Click(object sender, EventArgs e)
     {
       UpdateResult result = UpdateService.Check();
@@ -113,7 +107,6 @@ namespace zenrelin.SiemensSearcher
       this.DialogResult = DialogResult.OK;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void _btnSite_Click(object sender, EventArgs e)
     {
       Process.Start("https://shop.example/Sidemenushow/2");
@@ -121,26 +114,22 @@ namespace zenrelin.SiemensSearcher
 
         public bool RestartRequested
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this.op;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
                 this.op = value;
             }
         }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OpenInBrowser(string url, string caption)
     {
       // With the .NET Framework default of shell execute, a URL opens in the default browser.
       Process.Start(new ProcessStartInfo(url));
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void Dispose(bool disposing)
     {
         if (disposing)
@@ -152,7 +141,6 @@ namespace zenrelin.SiemensSearcher
         base.Dispose(disposing);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void InitializeComponent()
     {
             this._pnlTop = new Panel();

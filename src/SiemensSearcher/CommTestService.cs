@@ -13,7 +13,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using System.Text;
 using zenrelin.s7netplus;
 
@@ -38,7 +37,6 @@ namespace zenrelin.SiemensSearcher
         /// </summary>
         public int SuffixWidth;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static CommAddress Parse(string text)
         {
             // Whitespace anywhere in the text is removed and any number of leading '%' signs
@@ -64,7 +62,6 @@ namespace zenrelin.SiemensSearcher
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static CommAddress ParseDb(string s)
         {
             // The DB number ends at the first dot, so DB1.DBD0 splits into "DB1" and the rest
@@ -136,7 +133,6 @@ namespace zenrelin.SiemensSearcher
             };
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static CommAddress ParseArea(string s)
         {
             // The letter test uses an uppercased copy, but body is cut from the original text; the
@@ -216,7 +212,6 @@ namespace zenrelin.SiemensSearcher
             };
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static int SuffixWidthOf(char kind)
         {
             // Any letter other than X, B or W maps to 4; both parsers only pass X, B, W or D.
@@ -229,7 +224,6 @@ namespace zenrelin.SiemensSearcher
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static int ParseIndex(string part, string label, string full)
         {
             int v;
@@ -265,7 +259,6 @@ namespace zenrelin.SiemensSearcher
         public int Db { get { return Address.Db; } }
         public int StartByte { get { return Address.ByteOffset; } }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static CommSpec Build(CommAddress addr, CommVarType type, int count, bool bigEndian)
         {
             if (addr == null) throw new ArgumentNullException("addr");
@@ -319,7 +312,6 @@ namespace zenrelin.SiemensSearcher
             return spec;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string Description(CommVarType type)
         {
             // Types without a label fall back to their enum name.
@@ -395,7 +387,6 @@ namespace zenrelin.SiemensSearcher
         public double AverageMs { get { return Total == 0 ? 0 : _sumMs / Total; } }
         private double _sumMs;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Reset()
         {
             // Zeroing Total also makes the next Add re-seed MinMs and MaxMs.
@@ -403,7 +394,6 @@ namespace zenrelin.SiemensSearcher
             LastMs = MinMs = MaxMs = _sumMs = 0;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Add(bool success, double ms, bool write)
         {
             // The unchecked block lets the int counters wrap past int.MaxValue instead of
@@ -430,7 +420,6 @@ namespace zenrelin.SiemensSearcher
     /// </summary>
     public static class CommTestService
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ShortName(CommVarType t)
         {
             // Compact type tags for result rows; unlisted types fall back to the enum name.
@@ -457,7 +446,6 @@ namespace zenrelin.SiemensSearcher
         }
 
         /// <summary>按 1 个元素计算占用字节数（不含数组展开）。</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static int ElementBytes(CommVarType t)
         {
             // Bool, String and the array types have no fixed per-element byte size and return 0,
@@ -473,7 +461,6 @@ namespace zenrelin.SiemensSearcher
         }
 
         /// <summary>按 16 字节一行展示原始内存（调试面板）。</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string HexDump(byte[] bytes, int startByte)
         {
             // Each line shows the absolute address (startByte plus offset) as five decimal digits,
@@ -505,7 +492,6 @@ namespace zenrelin.SiemensSearcher
         }
 
         /// <summary>生成某个批量项的地址文本。Bool 数组按实际位索引显示，而不是按渲染字节下标显示。</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string ItemAddress(CommSpec spec, int index)
         {
             if (spec.Type == CommVarType.Bool)
@@ -525,7 +511,6 @@ namespace zenrelin.SiemensSearcher
         /// 读入后批量解码。Bool 读取的是请求地址里指定的位区域，不再渲染为独立字节。
         /// 数字化字符串数组：每个寄存器两个 ASCII 字节。
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static List<CommItem> ReadItems(CommSpec spec, byte[] bytes)
         {
             if (bytes == null) throw new ArgumentNullException("bytes");
@@ -594,7 +579,6 @@ namespace zenrelin.SiemensSearcher
         }
 
         /// <summary>生成写入计划。布尔接受 1/0、true/false、on/off；整数可带 0x 前缀按十六进制输入。</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static CommWritePlan BuildWritePlan(CommSpec spec, string valueText)
         {
             // Null text counts as empty; a null separator array splits on any whitespace, and
@@ -666,7 +650,6 @@ namespace zenrelin.SiemensSearcher
         }
 
         /// <summary>把已读取的区域字节和目标位组合起来。startBit/count 是绝对位范围，可跨字节连续。</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] MergeBits(byte[] current, byte[] bitValues, int startBit, int count)
         {
             if (current == null) throw new ArgumentNullException("current");
@@ -687,7 +670,6 @@ namespace zenrelin.SiemensSearcher
             return bytes;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string DecodeElement(CommVarType type, byte[] bytes, bool bigEndian)
         {
             if (bytes == null) throw new ArgumentNullException("bytes");
@@ -731,7 +713,6 @@ namespace zenrelin.SiemensSearcher
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string DescribeError(Exception ex)
         {
             // Null yields an empty string; otherwise the exception type name and message.
@@ -739,7 +720,6 @@ namespace zenrelin.SiemensSearcher
             return ex.GetType().Name + ": " + ex.Message;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] EncodeElement(CommVarType type, string token, bool bigEndian)
         {
             switch (type)
@@ -770,7 +750,6 @@ namespace zenrelin.SiemensSearcher
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool ParseBool(string token)
         {
             // Inner spaces are removed first. A 0x prefix with at least one digit is read as hex
@@ -784,7 +763,6 @@ namespace zenrelin.SiemensSearcher
             throw new ArgumentException("Bool 值请输入 1/0、true/false 或 on/off");
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static long ParseInteger(string token)
         {
             string s = token.Trim().Replace(" ", "");
@@ -795,7 +773,6 @@ namespace zenrelin.SiemensSearcher
             return long.Parse(s, NumberStyles.Integer, CultureInfo.InvariantCulture);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static double ParseFloat(string token)
         {
             // Invariant culture fixes '.' as the decimal point; NumberStyles.Float allows a sign
@@ -806,7 +783,6 @@ namespace zenrelin.SiemensSearcher
         }
 
         // BCD：每半字节是一位十进制数字；5793 → 0x57 0x93（bigEndian 时为 93 57）。
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] EncodeBcd(string token, int digits, bool bigEndian)
         {
             string s = token.Trim();
@@ -820,7 +796,6 @@ namespace zenrelin.SiemensSearcher
             return pairs;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string DecodeBcd(byte[] bytes, bool bigEndian)
         {
             List<byte> pairs = new List<byte>();
@@ -837,7 +812,6 @@ namespace zenrelin.SiemensSearcher
             return result.TrimStart('0').Length == 0 ? "0" : result.TrimStart('0');
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] UIntBytes(ulong value, int size, bool bigEndian)
         {
             // BitConverter.GetBytes uses host order, so on a little-endian host the first size
@@ -848,7 +822,6 @@ namespace zenrelin.SiemensSearcher
             return bigEndian ? result.Reverse().ToArray() : result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static ulong ReadUInt(byte[] bytes, int offset, int size, bool bigEndian)
         {
             // Mirrors UIntBytes: the bytes fill an 8-byte buffer low byte first, reversed within

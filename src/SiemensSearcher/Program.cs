@@ -3,7 +3,6 @@
  * main form's message loop until it closes.
  */
 using System;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace zenrelin.SiemensSearcher
@@ -13,7 +12,6 @@ namespace zenrelin.SiemensSearcher
         /// <summary>
         /// 应用程序的主入口点。
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         [STAThread]
         static void Main()
         {

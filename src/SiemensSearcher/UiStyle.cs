@@ -7,7 +7,6 @@
  * them.
  */
 using System.Drawing;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace zenrelin.SiemensSearcher
@@ -67,7 +66,6 @@ namespace zenrelin.SiemensSearcher
         // ---------------------------------------------------------------
         //  工具方法
         // ---------------------------------------------------------------
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void EnableDoubleBuffer(Control control, bool enable)
         {
             // WinForms 双缓冲
@@ -81,7 +79,6 @@ namespace zenrelin.SiemensSearcher
         /// <summary>
         /// 给卡片内侧画一条柔和的边框线。
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DrawCardBorder(object sender, PaintEventArgs e)
         {
             // The cast throws if sender is not a Control, so this should only be attached to a
@@ -100,7 +97,6 @@ namespace zenrelin.SiemensSearcher
         /// <summary>
         /// 给控件底部画一条柔和的分隔线。
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DrawBottomBorder(object sender, PaintEventArgs e)
         {
             Control ctrl = (Control)sender;
@@ -112,7 +108,6 @@ namespace zenrelin.SiemensSearcher
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static void DrawTopBorder(object sender, PaintEventArgs e)
         {
             Control ctrl = (Control)sender;
