@@ -11,7 +11,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
-using zenrelin.SiemensSearcher;
 
 namespace zenrelin.SiemensSearcher
 {
@@ -21,7 +20,7 @@ namespace zenrelin.SiemensSearcher
     /// <summary>
     /// Backing field for RestartRequested.
     /// </summary>
-    private bool op;
+    private bool _restartRequested;
     private IContainer components;
     private Panel _pnlTop;
     private Label _lblName;
@@ -44,9 +43,9 @@ namespace zenrelin.SiemensSearcher
     {
         // Must run first, because the panel fields stay null until it creates them.
         this.InitializeComponent();
-        UiStyle.EnableDoubleBuffer((Control) this._pnlTop, true);
+        UiStyle.EnableDoubleBuffer(this._pnlTop, true);
       this._pnlTop.Paint += new PaintEventHandler(this._pnlTop_Paint);
-        UiStyle.EnableDoubleBuffer((Control) this._pnlBody, true);
+        UiStyle.EnableDoubleBuffer(this._pnlBody, true);
       this._pnlBody.Paint += new PaintEventHandler(this._pnlBody_Paint);
     }
 
@@ -69,8 +68,7 @@ namespace zenrelin.SiemensSearcher
         string text = this._lblBodyTitle.Text;
         // Null text becomes an empty string, so Split always has input.
         oldText = text == null ? "" : text.Trim();
-        string s = oldText;
-        string[] source = s.Split('v');
+        string[] source = oldText.Split('v');
         if (source.Length > 1)
         {
           // Takes the piece after the last lower-case 'v', so "Build v1.2" gives "1.2". The
@@ -116,11 +114,11 @@ namespace zenrelin.SiemensSearcher
         {
             get
             {
-                return this.op;
+                return this._restartRequested;
             }
             private set
             {
-                this.op = value;
+                this._restartRequested = value;
             }
         }
 
@@ -134,9 +132,8 @@ namespace zenrelin.SiemensSearcher
     {
         if (disposing)
         {
-          IContainer components = this.components;
-          if (components != null)
-            components.Dispose();
+          if (this.components != null)
+            this.components.Dispose();
         }
         base.Dispose(disposing);
     }
@@ -166,7 +163,7 @@ namespace zenrelin.SiemensSearcher
             // _pnlTop — 标题栏下方的程序说明块
             // 
             this._pnlTop.BackColor = Color.FromArgb(30, 108, 178);
-            this._pnlTop.Controls.Add((Control) this._lblName);
+            this._pnlTop.Controls.Add(this._lblName);
             this._pnlTop.Location = new Point(12, 12);
             this._pnlTop.Margin = new Padding(0);
             this._pnlTop.Name = "_pnlTop";
@@ -177,7 +174,7 @@ namespace zenrelin.SiemensSearcher
             // _lblName — 安装名称在标题栏下方
             // 
             this._lblName.AutoSize = true;
-            this._lblName.Font = new Font("微软雅黑", 24f, FontStyle.Bold, GraphicsUnit.Point, (byte) 0);
+            this._lblName.Font = new Font("微软雅黑", 24f, FontStyle.Bold, GraphicsUnit.Point, 0);
             this._lblName.ForeColor = Color.White;
             this._lblName.Location = new Point(34, 15);
             this._lblName.Name = "_lblName";
@@ -188,19 +185,19 @@ namespace zenrelin.SiemensSearcher
             // _pnlBody — 标题下方白底：版本信息、更新链接、赞赏提示与研究学习声明
             // 
             this._pnlBody.BackColor = Color.White;
-            this._pnlBody.Controls.Add((Control) this._btnCheckUpdate);
-            this._pnlBody.Controls.Add((Control) this._btnChangeLog);
-            this._pnlBody.Controls.Add((Control) this._btnSite);
-            this._pnlBody.Controls.Add((Control) this._btnClose);
-            this._pnlBody.Controls.Add((Control) this._lblBodyTitle);
-            this._pnlBody.Controls.Add((Control) this._aboutStep1);
-            this._pnlBody.Controls.Add((Control) this._aboutStep2);
-            this._pnlBody.Controls.Add((Control) this._aboutStep3);
-            this._pnlBody.Controls.Add((Control) this._aboutStep4);
-            this._pnlBody.Controls.Add((Control) this._aboutStep5);
-            this._pnlBody.Controls.Add((Control) this._aboutStep6);
-            this._pnlBody.Controls.Add((Control) this._aboutStep7);
-            this._pnlBody.Controls.Add((Control) this._aboutStep8);
+            this._pnlBody.Controls.Add(this._btnCheckUpdate);
+            this._pnlBody.Controls.Add(this._btnChangeLog);
+            this._pnlBody.Controls.Add(this._btnSite);
+            this._pnlBody.Controls.Add(this._btnClose);
+            this._pnlBody.Controls.Add(this._lblBodyTitle);
+            this._pnlBody.Controls.Add(this._aboutStep1);
+            this._pnlBody.Controls.Add(this._aboutStep2);
+            this._pnlBody.Controls.Add(this._aboutStep3);
+            this._pnlBody.Controls.Add(this._aboutStep4);
+            this._pnlBody.Controls.Add(this._aboutStep5);
+            this._pnlBody.Controls.Add(this._aboutStep6);
+            this._pnlBody.Controls.Add(this._aboutStep7);
+            this._pnlBody.Controls.Add(this._aboutStep8);
             this._pnlBody.Location = new Point(12, 78);
             this._pnlBody.Margin = new Padding(0);
             this._pnlBody.Name = "_pnlBody";
@@ -212,7 +209,7 @@ namespace zenrelin.SiemensSearcher
             // 
             this._btnSite.Anchor = AnchorStyles.Top;
             this._btnSite.BackColor = Color.FromArgb(247, 249, 252);
-            this._btnSite.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            this._btnSite.FlatAppearance.BorderColor = UiStyle.Border;
             this._btnSite.FlatStyle = FlatStyle.Flat;
             this._btnSite.Location = new Point(258, 344);
             this._btnSite.Margin = new Padding(4, 14, 4, 4);
@@ -228,7 +225,7 @@ namespace zenrelin.SiemensSearcher
             this._btnClose.Anchor = AnchorStyles.Top;
             this._btnClose.BackColor = Color.FromArgb(247, 249, 252);
             this._btnClose.DialogResult = DialogResult.OK;
-            this._btnClose.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            this._btnClose.FlatAppearance.BorderColor = UiStyle.Border;
             this._btnClose.FlatStyle = FlatStyle.Flat;
             this._btnClose.Location = new Point(376, 344);
             this._btnClose.Margin = new Padding(4, 14, 4, 4);
@@ -242,7 +239,7 @@ namespace zenrelin.SiemensSearcher
             // 
             this._lblBodyTitle.AutoSize = true;
             this._lblBodyTitle.Font = new Font("微软雅黑", 9f);
-            this._lblBodyTitle.ForeColor = Color.FromArgb(38, 46, 58);
+            this._lblBodyTitle.ForeColor = UiStyle.Text;
             this._lblBodyTitle.Location = new Point(34, 225);
             this._lblBodyTitle.Name = "_lblBodyTitle";
             this._lblBodyTitle.Size = new Size(115, 17);
@@ -252,8 +249,8 @@ namespace zenrelin.SiemensSearcher
             // _aboutStep1
             // 
             this._aboutStep1.AutoSize = true;
-            this._aboutStep1.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, (byte) 0);
-            this._aboutStep1.ForeColor = Color.FromArgb(38, 46, 58);
+            this._aboutStep1.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this._aboutStep1.ForeColor = UiStyle.Text;
             this._aboutStep1.Location = new Point(34, 299);
             this._aboutStep1.Name = "_aboutStep1";
             this._aboutStep1.Size = new Size(248, 17);
@@ -263,8 +260,8 @@ namespace zenrelin.SiemensSearcher
             // _aboutStep2
             // 
             this._aboutStep2.AutoSize = true;
-            this._aboutStep2.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, (byte) 0);
-            this._aboutStep2.ForeColor = Color.FromArgb(38, 46, 58);
+            this._aboutStep2.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this._aboutStep2.ForeColor = UiStyle.Text;
             this._aboutStep2.Location = new Point(34, 295);
             this._aboutStep2.Name = "_aboutStep2";
             this._aboutStep2.Size = new Size(0, 0);
@@ -273,8 +270,8 @@ namespace zenrelin.SiemensSearcher
             // _aboutStep3
             // 
             this._aboutStep3.AutoSize = true;
-            this._aboutStep3.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, (byte) 0);
-            this._aboutStep3.ForeColor = Color.FromArgb(38, 46, 58);
+            this._aboutStep3.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this._aboutStep3.ForeColor = UiStyle.Text;
             this._aboutStep3.Location = new Point(34, 295);
             this._aboutStep3.Name = "_aboutStep3";
             this._aboutStep3.Size = new Size(0, 0);
@@ -283,8 +280,8 @@ namespace zenrelin.SiemensSearcher
             // _aboutStep4
             // 
             this._aboutStep4.AutoSize = true;
-            this._aboutStep4.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, (byte) 0);
-            this._aboutStep4.ForeColor = Color.FromArgb(38, 46, 58);
+            this._aboutStep4.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this._aboutStep4.ForeColor = UiStyle.Text;
             this._aboutStep4.Location = new Point(34, 295);
             this._aboutStep4.Name = "_aboutStep4";
             this._aboutStep4.Size = new Size(0, 0);
@@ -293,8 +290,8 @@ namespace zenrelin.SiemensSearcher
             // _aboutStep5
             // 
             this._aboutStep5.AutoSize = true;
-            this._aboutStep5.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, (byte) 0);
-            this._aboutStep5.ForeColor = Color.FromArgb(38, 46, 58);
+            this._aboutStep5.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this._aboutStep5.ForeColor = UiStyle.Text;
             this._aboutStep5.Location = new Point(34, 295);
             this._aboutStep5.Name = "_aboutStep5";
             this._aboutStep5.Size = new Size(0, 0);
@@ -303,8 +300,8 @@ namespace zenrelin.SiemensSearcher
             // _aboutStep6
             // 
             this._aboutStep6.AutoSize = true;
-            this._aboutStep6.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, (byte) 0);
-            this._aboutStep6.ForeColor = Color.FromArgb(38, 46, 58);
+            this._aboutStep6.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point, 0);
+            this._aboutStep6.ForeColor = UiStyle.Text;
             this._aboutStep6.Location = new Point(34, 321);
             this._aboutStep6.Name = "_aboutStep6";
             this._aboutStep6.Size = new Size(455, 17);
@@ -331,7 +328,7 @@ namespace zenrelin.SiemensSearcher
             // 
             this._btnCheckUpdate.Anchor = AnchorStyles.Top;
             this._btnCheckUpdate.BackColor = Color.FromArgb(247, 249, 252);
-            this._btnCheckUpdate.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            this._btnCheckUpdate.FlatAppearance.BorderColor = UiStyle.Border;
             this._btnCheckUpdate.FlatStyle = FlatStyle.Flat;
             this._btnCheckUpdate.Location = new Point(22, 344);
             this._btnCheckUpdate.Margin = new Padding(4, 14, 4, 4);
@@ -346,7 +343,7 @@ namespace zenrelin.SiemensSearcher
             // 
             this._btnChangeLog.Anchor = AnchorStyles.Top;
             this._btnChangeLog.BackColor = Color.FromArgb(247, 249, 252);
-            this._btnChangeLog.FlatAppearance.BorderColor = Color.FromArgb(220, 226, 234);
+            this._btnChangeLog.FlatAppearance.BorderColor = UiStyle.Border;
             this._btnChangeLog.FlatStyle = FlatStyle.Flat;
             this._btnChangeLog.Location = new Point(140, 344);
             this._btnChangeLog.Margin = new Padding(4, 14, 4, 4);
@@ -363,8 +360,8 @@ namespace zenrelin.SiemensSearcher
             this.AutoScaleDimensions = new SizeF(6f, 12f);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(523, 476);
-            this.Controls.Add((Control) this._pnlTop);
-            this.Controls.Add((Control) this._pnlBody);
+            this.Controls.Add(this._pnlTop);
+            this.Controls.Add(this._pnlBody);
             this.Font = new Font("微软雅黑", 9f);
           this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = false;

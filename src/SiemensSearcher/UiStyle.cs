@@ -59,7 +59,7 @@ namespace zenrelin.SiemensSearcher
         public static readonly Color Text = Color.FromArgb(38, 46, 58);
         public static readonly Color Muted = Color.FromArgb(110, 120, 135);
         /// <summary>
-        /// The About dialog's flat buttons use this same value as a literal border colour.
+        /// The About dialog's flat buttons use it as their border colour.
         /// </summary>
         public static readonly Color Border = Color.FromArgb(220, 226, 234);
 
