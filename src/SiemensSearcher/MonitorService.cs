@@ -108,7 +108,6 @@ namespace zenrelin.SiemensSearcher
         /// <summary>仅将地址从监控集合中移除，继续监控其余项。</summary>
         public void Stop(SearchHit hit)
         {
-            CancellationTokenSource cts;
             Action stopped = null;
             lock (_gate)
             {
@@ -122,7 +121,6 @@ namespace zenrelin.SiemensSearcher
                 }
                 _running = false;
                 if (_cts != null) { _cts.Cancel(); }
-                cts = _cts;
                 stopped = _onStopped;
             }
             // The stopped callback and the log run after the lock is released.
@@ -133,7 +131,6 @@ namespace zenrelin.SiemensSearcher
         /// <summary>停止所有监控项。</summary>
         public void StopAll()
         {
-            CancellationTokenSource cts;
             Action stopped = null;
             lock (_gate)
             {
@@ -143,7 +140,6 @@ namespace zenrelin.SiemensSearcher
                 _members.Clear();
                 _running = false;
                 if (_cts != null) { _cts.Cancel(); }
-                cts = _cts;
                 stopped = _onStopped;
             }
             if (stopped != null) stopped();
@@ -167,7 +163,7 @@ namespace zenrelin.SiemensSearcher
                 // 复制一份成员列表，避免在读取时修改集合
                 SearchHit[] snapshotMembers;
                 // The copy lets Start and Stop change the set while this pass reads the PLC.
-                lock (_gate) { snapshotMembers = new System.Collections.Generic.List<SearchHit>(_members).ToArray(); }
+                lock (_gate) { snapshotMembers = new List<SearchHit>(_members).ToArray(); }
 
                 foreach (var item in snapshotMembers)
                 {
@@ -175,10 +171,9 @@ namespace zenrelin.SiemensSearcher
                     // current read finishes.
                     if (cts.IsCancellationRequested) break;
                     if (item == null) continue;
-                    MonitorState st;
-                    lock (_gate) st = _states.ContainsKey(item) ? _states[item] : null;
-                    if (st == null) continue;
-                    MonitorService.MonitorState state = st;
+                    MonitorState state;
+                    lock (_gate) state = _states.ContainsKey(item) ? _states[item] : null;
+                    if (state == null) continue;
                     try
                     {
                         // The read happens outside the lock; the state object is changed only by
