@@ -119,7 +119,6 @@ namespace zenrelin.SiemensSearcher
             _miCopyOne = new ToolStripMenuItem("复制选中…");
             _menu.Items.Add(_miCopyAll);
             _menu.Items.Add(_miCopyOne);
-            _menu.Opening += delegate(object s, System.ComponentModel.CancelEventArgs e) { };
             _miCopyAll.Click += delegate { CopyAll(); };
             _miCopyOne.Click += delegate { CopySelected(); };
 
@@ -266,9 +265,9 @@ namespace zenrelin.SiemensSearcher
             // One newline-terminated "time body" line per entry; an empty list gives an empty
             // string.
             StringBuilder sb = new StringBuilder();
-            foreach (Entry e2 in _entries)
+            foreach (Entry entry in _entries)
             {
-                sb.AppendLine(e2.Time + " " + (e2.Text ?? ""));
+                sb.AppendLine(entry.Time + " " + (entry.Text ?? ""));
             }
             return sb.ToString();
         }
@@ -331,7 +330,7 @@ namespace zenrelin.SiemensSearcher
             }
         }
 
-        // ---- 内部经典方法 ----
+        // ---- 内部方法 ----
 
         bool IsAtBottom()
         {
@@ -371,7 +370,6 @@ namespace zenrelin.SiemensSearcher
         /// </summary>
         void MeasureEntry(Entry e, int wrapWidth)
         {
-            int w = wrapWidth;
             string text = e.Text ?? "";
             using (Graphics g = CreateGraphics())
             using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic))
@@ -380,11 +378,11 @@ namespace zenrelin.SiemensSearcher
                 sf.Alignment = StringAlignment.Near;
                 sf.Trimming = StringTrimming.None;
                 SizeF szT = g.MeasureString(e.Time ?? "", _timeFont);
-                SizeF szX = g.MeasureString(text, Font, w, sf);
+                SizeF szX = g.MeasureString(text, Font, wrapWidth, sf);
                 // A zero measured width, as for an empty body, falls back to one line's height.
                 if (szX.Width <= 0)
                 {
-                    szX = new SizeF(w, _lineHeight);
+                    szX = new SizeF(wrapWidth, _lineHeight);
                 }
                 e.TextHeight = (int)Math.Ceiling(szX.Height);
                 e.Height = Math.Max((int)Math.Ceiling(szT.Height), e.TextHeight) + _lineHeight;
@@ -402,7 +400,6 @@ namespace zenrelin.SiemensSearcher
             int total = 0;
             foreach (Entry e in _entries)
             {
-                int w = wrapWidth;
                 string text = e.Text ?? "";
                 using (Graphics g = CreateGraphics())
                 using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic))
@@ -411,7 +408,7 @@ namespace zenrelin.SiemensSearcher
                     sf.Alignment = StringAlignment.Near;
                     sf.Trimming = StringTrimming.None;
                     SizeF szT = g.MeasureString(e.Time ?? "", _timeFont);
-                    e.TextHeight = (int)Math.Ceiling(g.MeasureString(text, Font, w, sf).Height);
+                    e.TextHeight = (int)Math.Ceiling(g.MeasureString(text, Font, wrapWidth, sf).Height);
                     e.Height = Math.Max((int)Math.Ceiling(szT.Height), e.TextHeight) + _lineHeight;
                 }
                 total += e.Height + 3;
@@ -446,7 +443,6 @@ namespace zenrelin.SiemensSearcher
             // 1), and its value is the offset capped there.
             if (need)
             {
-                int denom = Math.Max(1, total - Height);
                 int large = Math.Max(1, Height - 80);
                 _vbar.Minimum = 0;
                 _vbar.Maximum = total - Height + large - 1;
@@ -545,7 +541,6 @@ namespace zenrelin.SiemensSearcher
             Graphics g = e.Graphics;
             g.Clear(BackColor);
 
-            const int timeX = 10;
             const int padderY = 3;
             int contentW = ClientSize.Width - (_vbar.Visible ? _vbar.Width : 0);
 
@@ -627,7 +622,7 @@ namespace zenrelin.SiemensSearcher
             // width; other levels draw plain text.
             if (en.Level == LogLevel.Success || en.Level == LogLevel.Warning || en.Level == LogLevel.Error)
             {
-                // Duet: 左侧颜色竖条 + 淡底色
+                // 左侧颜色竖条 + 淡底色
                 using (SolidBrush bar = new SolidBrush(LevelColor(en.Level)))
                 using (SolidBrush tb = new SolidBrush(TextColor(en.Level)))
                 using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic))
