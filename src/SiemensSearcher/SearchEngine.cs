@@ -43,8 +43,8 @@ namespace zenrelin.SiemensSearcher
             opt.Area.MaxReadLength = maxLen;
 
             // For I, Q and M the length is also shown in bits: 16 bytes is 128 bits.
-            string limitOrInlet = opt.Area.Type == SearchArea.DB ? "最大偏移约 " + (maxLen - 1) : maxLen * 8 + " 位";
-            Log(onLog, "实际可读长度：" + maxLen + " 字节（" + limitOrInlet + "）。开始逐块读取并搜索…");
+            string extentText = opt.Area.Type == SearchArea.DB ? "最大偏移约 " + (maxLen - 1) : maxLen * 8 + " 位";
+            Log(onLog, "实际可读长度：" + maxLen + " 字节（" + extentText + "）。开始逐块读取并搜索…");
             if (onProgress != null) onProgress(0, "开始扫描…");
 
             int chunk = ResolveChunkSize(maxLen, out int pdu);
@@ -166,8 +166,8 @@ namespace zenrelin.SiemensSearcher
                 {
                     a.MaxReadLength = end;
                     if (onAreaResolved != null) onAreaResolved(a, end);
-                    string limitOrInlet = a.Type == SearchArea.DB ? "最大偏移约 " + (end - 1) : end * 8 + " 位";
-                    Log(onLog, a.Title + " 实际可读长度：" + end + " 字节（" + limitOrInlet + "）。");
+                    string extentText = a.Type == SearchArea.DB ? "最大偏移约 " + (end - 1) : end * 8 + " 位";
+                    Log(onLog, a.Title + " 实际可读长度：" + end + " 字节（" + extentText + "）。");
                     if (onProgress != null) onProgress(0, a.Title + "：开始扫描…");
                     areas.Add(a);
                 }
@@ -351,9 +351,9 @@ namespace zenrelin.SiemensSearcher
             if (raw.Length <= want) return raw;
             // A short reply is returned as it is, so Run scans only the bytes read and then stops;
             // a longer one is cut to the requested length.
-            byte[] padded = new byte[want];
-            Array.Copy(raw, 0, padded, 0, Math.Min(raw.Length, want));
-            return padded;
+            byte[] trimmed = new byte[want];
+            Array.Copy(raw, 0, trimmed, 0, Math.Min(raw.Length, want));
+            return trimmed;
         }
 
         private static bool IsBoundaryError(Exception ex)
@@ -373,7 +373,7 @@ namespace zenrelin.SiemensSearcher
             foreach (SearchHit h in hits ?? new SearchHit[0])
             {
                 if (token.IsCancellationRequested) break;
-                h.Actual = (h.Actual ?? new byte[0]);
+                h.Actual = h.Actual ?? new byte[0];
                 var area = h.ToAreaTarget();
                 byte[] buf;
                 try
