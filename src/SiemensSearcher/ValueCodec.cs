@@ -110,8 +110,7 @@ namespace zenrelin.SiemensSearcher
         {
             try
             {
-                ValuePattern p = Make(text, e, bigEndian, tolerance, s7Capacity);
-                list.Add(p);
+                list.Add(Make(text, e, bigEndian, tolerance, s7Capacity));
             }
             catch
             {
@@ -445,7 +444,7 @@ namespace zenrelin.SiemensSearcher
                         // 1234.
                         ushort hi = (ushort)((bytes[0] >> 4) * 10 + (bytes[0] & 0x0F));
                         ushort lo = (ushort)((bytes[1] >> 4) * 10 + (bytes[1] & 0x0F));
-                        return ((int)hi * 100 + (int)lo).ToString();
+                        return (hi * 100 + lo).ToString();
                     }
                 case ValueEncoding.Bcd32:
                     {
@@ -455,7 +454,7 @@ namespace zenrelin.SiemensSearcher
                                       + ((bytes[1]>>4)*10+(bytes[1]&0x0F)));
                         uint lo = (uint)(((bytes[2]>>4)*10+(bytes[2]&0x0F))*100
                                       + ((bytes[3]>>4)*10+(bytes[3]&0x0F)));
-                        return ((long)hi * 10000 + (long)lo).ToString();
+                        return ((long)hi * 10000 + lo).ToString();
                     }
                 case ValueEncoding.StringAscii:
                 case ValueEncoding.StringUtf8:
