@@ -78,8 +78,8 @@ namespace zenrelin.SiemensSearcher
             string rest = s.Substring(startDot + 1).ToUpperInvariant();
             // A repeated DB after the dot (the DB1.DBW0 form) is stripped; the offset digits below
             // are decimal either way, so DB1.DBW10 and DB1.W10 both give byte 10.
-            bool hexAdded = rest.StartsWith("DB", StringComparison.Ordinal);
-            if (hexAdded) rest = rest.Substring(2);
+            bool repeatedDb = rest.StartsWith("DB", StringComparison.Ordinal);
+            if (repeatedDb) rest = rest.Substring(2);
             char kind = 'X';
             string offsetText = rest;
             // The width letter is optional; without it the offset is handled as an X (bit)
@@ -556,14 +556,14 @@ namespace zenrelin.SiemensSearcher
                         // gives 16961 and shows "AB". Here indexing past the buffer throws, since
                         // nothing catches it.
                         int o = i * 2, v = bytes[o] | (bytes[o + 1] << 8);
-                        items.Add(new CommItem { Address = ItemAddress(spec, i), Type = "REG", Value = v + " (\"" + (char)bytes[o] + "" + (char)bytes[o + 1] + "\")", Bytes = bytes[o].ToString("X2") + " " + bytes[o + 1].ToString("X2") });
+                        items.Add(new CommItem { Address = ItemAddress(spec, i), Type = "REG", Value = v + " (\"" + (char)bytes[o] + (char)bytes[o + 1] + "\")", Bytes = bytes[o].ToString("X2") + " " + bytes[o + 1].ToString("X2") });
                     }
                     break;
                 case CommVarType.StringArray:
                     for (int i = 0; i < spec.Count; i++)
                     {
                         // Same byte pairs as above, shown only as two characters.
-                        items.Add(new CommItem { Address = ItemAddress(spec, i), Type = "REG", Value = "\"" + (char)bytes[i * 2] + "" + (char)bytes[i * 2 + 1] + "\"", Bytes = bytes[i * 2].ToString("X2") + " " + bytes[i * 2 + 1].ToString("X2") });
+                        items.Add(new CommItem { Address = ItemAddress(spec, i), Type = "REG", Value = "\"" + (char)bytes[i * 2] + (char)bytes[i * 2 + 1] + "\"", Bytes = bytes[i * 2].ToString("X2") + " " + bytes[i * 2 + 1].ToString("X2") });
                     }
                     break;
                 default:
@@ -636,7 +636,6 @@ namespace zenrelin.SiemensSearcher
                 // in: M0.3 and M0.0 alike.
                 return new CommWritePlan
                 {
-                    Items = null,
                     Bytes = new[] { b ? (byte)1 : (byte)0 },
                     NeedsReadModifyWrite = true,
                     ValueText = b ? "1" : "0"
@@ -680,7 +679,7 @@ namespace zenrelin.SiemensSearcher
             {
                 switch (type) {
                 case CommVarType.Bool: return (bytes.Length > 0 && (bytes[0] & 1) != 0) ? "1" : "0";
-                case CommVarType.Byte: return ((int)bytes[0]).ToString(CultureInfo.InvariantCulture);
+                case CommVarType.Byte: return bytes[0].ToString(CultureInfo.InvariantCulture);
                 case CommVarType.SByte: return ((sbyte)bytes[0]).ToString(CultureInfo.InvariantCulture);
                 // ReadUInt returns the value zero-extended to 64 bits; the casts keep the low bits
                 // and reinterpret the sign, so bytes FF FF give Short -1 and UShort 65535.
@@ -697,8 +696,8 @@ namespace zenrelin.SiemensSearcher
                 case CommVarType.String: return Encoding.ASCII.GetString(bytes);
                 // For a two-byte input the first byte is taken as the low byte on either host byte
                 // order; bigEndian is not consulted.
-                case CommVarType.NumericArray: return ((int)BitConverter.ToUInt16(BitConverter.IsLittleEndian ? (byte[])bytes.Clone() : (byte[])bytes.Reverse().ToArray(), 0)).ToString(CultureInfo.InvariantCulture);
-                case CommVarType.StringArray: return "\"" + (char)bytes[0] + "" + (char)bytes[1] + "\"";
+                case CommVarType.NumericArray: return BitConverter.ToUInt16(BitConverter.IsLittleEndian ? (byte[])bytes.Clone() : bytes.Reverse().ToArray(), 0).ToString(CultureInfo.InvariantCulture);
+                case CommVarType.StringArray: return "\"" + (char)bytes[0] + (char)bytes[1] + "\"";
                 // All three BCD widths share DecodeBcd, which decodes however many bytes it is
                 // given.
                 case CommVarType.Bcd16: return DecodeBcd(bytes, bigEndian);
