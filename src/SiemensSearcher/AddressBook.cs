@@ -69,9 +69,9 @@ namespace zenrelin.SiemensSearcher
                 case RecordType.WString:
                     return "宽字符串 WString[" + p.SuggestedStringCapacity + "] （word+word 开 冗2+8+字节数据）";
                 case RecordType.S7String:
-                    return "S7-string：冗2字节(头02+实际长度) + 数据" + p.SuggestedStringCapacity + "字节，共" + (p.ByteLength) + "字节(byte 2 起)";
+                    return "S7-string：冗2字节(头02+实际长度) + 数据" + p.SuggestedStringCapacity + "字节，共" + p.ByteLength + "字节(byte 2 起)";
                 case RecordType.S7WString:
-                    return "S7-WString：冗4字节(2 cap + 2 len word) + 数据" + p.SuggestedStringCapacity + "字节，共" + (p.ByteLength) + "字节(word 2 起)";
+                    return "S7-WString：冗4字节(2 cap + 2 len word) + 数据" + p.SuggestedStringCapacity + "字节，共" + p.ByteLength + "字节(word 2 起)";
                 default: break;
             }
             // 数值类（Numeric）
