@@ -352,7 +352,7 @@ namespace zenrelin.SiemensSearcher
             // A short reply is returned as it is, so Run scans only the bytes read and then stops;
             // a longer one is cut to the requested length.
             byte[] trimmed = new byte[want];
-            Array.Copy(raw, 0, trimmed, 0, Math.Min(raw.Length, want));
+            Array.Copy(raw, trimmed, want);
             return trimmed;
         }
 
