@@ -78,8 +78,7 @@ namespace zenrelin.SiemensSearcher
             string rest = s.Substring(startDot + 1).ToUpperInvariant();
             // A repeated DB after the dot (the DB1.DBW0 form) is stripped; the offset digits below
             // are decimal either way, so DB1.DBW10 and DB1.W10 both give byte 10.
-            bool repeatedDb = rest.StartsWith("DB", StringComparison.Ordinal);
-            if (repeatedDb) rest = rest.Substring(2);
+            if (rest.StartsWith("DB", StringComparison.Ordinal)) rest = rest.Substring(2);
             char kind = 'X';
             string offsetText = rest;
             // The width letter is optional; without it the offset is handled as an X (bit)
